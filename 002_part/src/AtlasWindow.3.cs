@@ -1,0 +1,182 @@
+using System;using System.Collections;using System.Collections.Generic;using System.Diagnostics;using System.IO;using System.Linq;using System.Net;using System.Runtime.InteropServices;using System.Runtime.CompilerServices;using System.Text;using System.Threading.Tasks;using System.Windows;using System.Windows.Controls;using System.Windows.Input;using System.Windows.Media;using System.Windows.Media.Imaging;using System.Windows.Shapes;using System.Web.Script.Serialization;
+public sealed partial class AtlasWindow : Window {
+  private void GenerateMobileQrSafe(MobileLineChoice choice,string deviceName,Button button){
+    // The request runs off the UI thread; the continuation is marshalled back to it, so the button
+    // and dialogs may be touched there.
+    Task.Run(delegate{return Get("/api/client/lines/"+Int(choice.LineId)+"/mobile-profile?deviceName="+Uri.EscapeDataString(deviceName));}).ContinueWith(delegate(Task<Dictionary<string,object>> t2){
+      // The button is re-enabled before the outcome is checked, so it comes back after both
+      // success and failure.
+      button.IsEnabled=true;button.Content="生成二维码";
+      if(t2.IsFaulted||t2.Exception!=null){
+        MessageBox.Show(t2.Exception==null?"生成失败":t2.Exception.GetBaseException().Message,"生成失败",MessageBoxButton.OK,MessageBoxImage.Warning);return;
+      }
+      Dictionary<string,object>r=t2.Result;
+      ShowMobileQrDialog(r,choice.Label);
+      MessageBox.Show("VLESS 二维码已生成。请用 Streisand / 小火箭扫码连接：\n节点端口："+Int(r["port"]),"手游加速");
+      // A failed refresh after success is swallowed so it cannot hide the QR result already shown.
+      try{Refresh();}catch{}
+    },TaskScheduler.FromCurrentSynchronizationContext());
+  }
+  /// <summary>
+  /// Adjusts the mobile panel after it is built by matching on its displayed texts: it hides the
+  /// device-note label and every TextBox, and rewrites two hint texts. If those texts change
+  /// elsewhere, the matches silently stop applying.
+  /// </summary>
+  private void OptimizeMobilePanelUi(){
+    if(detailCards==null)return;
+    foreach(var d in LogicalDescendants(detailCards)){
+      var text=d as TextBlock;if(text!=null){
+        if(text.Text=="手机设备备注"||text.Text.Contains("才会正式占用一个设备名额")){text.Visibility=Visibility.Collapsed;continue;}
+        if(text.Text=="安装 Streisand"){text.Text="安装 Streisand 或小火箭";continue;}
+        if(text.Text.Contains("手机端同样会占用一个授权端口")){text.Text="手机设备不计入授权端口；请为每台手机单独生成二维码，便于异常时单独停用。";text.Foreground=new SolidColorBrush(Color.FromRgb(47,108,226));continue;}
+      }
+      var box=d as TextBox;if(box!=null){box.Visibility=Visibility.Collapsed;continue;}
+    }
+    if(detailCards.Children.Count>0){
+      // The reset button is only added when the first card has no Button yet, so calling this
+      // again does not add a second one.
+      var first=detailCards.Children[0] as Grid;if(first!=null&&!first.Children.OfType<Button>().Any()){
+        var reset=SettingButton("重置手机密钥",false);reset.Width=132;reset.Height=38;reset.HorizontalAlignment=HorizontalAlignment.Right;reset.VerticalAlignment=VerticalAlignment.Center;reset.Margin=new Thickness(0,0,24,16);reset.Background=new SolidColorBrush(Color.FromRgb(210,64,78));reset.Foreground=Brushes.White;reset.FontWeight=FontWeights.SemiBold;
+        // The line choice is read at click time from the first ComboBox in the panel; if there is
+        // none, null is passed on.
+        reset.Click+=delegate{var combo=LogicalDescendants(detailCards).OfType<ComboBox>().FirstOrDefault();ResetAllMobileDevicesSafe(combo==null?null:combo.SelectedItem as MobileLineChoice,reset);};
+        Panel.SetZIndex(reset,5);first.Children.Add(reset);
+      }
+    }
+  }
+  /// <summary>
+  /// Depth-first, lazy walk of the logical tree: each child is yielded before its own descendants.
+  /// </summary>
+  private IEnumerable<DependencyObject> LogicalDescendants(DependencyObject root){
+    foreach(DependencyObject child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>()){yield return child;foreach(DependencyObject descendant in LogicalDescendants(child))yield return descendant;}
+  }
+  private BitmapImage DataUrlImage(string value){
+    // Expects a data URL and decodes only the part after the first comma as Base64; a null, empty
+    // or comma-less value throws, and text that is not Base64 makes FromBase64String throw.
+    int comma=string.IsNullOrEmpty(value)?-1:value.IndexOf(',');if(comma<0)throw new Exception("二维码数据无效");
+    byte[] bytes=Convert.FromBase64String(value.Substring(comma+1));BitmapImage image=new BitmapImage();
+    // OnLoad caching reads the whole image during EndInit, so the stream can be disposed right
+    // after.
+    using(MemoryStream stream=new MemoryStream(bytes)){image.BeginInit();image.CacheOption=BitmapCacheOption.OnLoad;image.StreamSource=stream;image.EndInit();}
+    // Freezing makes the bitmap read-only and usable from other threads.
+    image.Freeze();return image;
+  }
+  private void ShowMobileQrDialog(Dictionary<string,object> result,string lineLabel){
+    Window dialog=new Window{Title="手游加速",Width=430,Height=610,ResizeMode=ResizeMode.NoResize,WindowStartupLocation=WindowStartupLocation.CenterOwner,Owner=this,Background=Brushes.White,ShowInTaskbar=false};
+    StackPanel panel=new StackPanel{Margin=new Thickness(30)};
+    panel.Children.Add(new TextBlock{Text="使用 Streisand / 小火箭扫码",FontSize=21,FontWeight=FontWeights.SemiBold,HorizontalAlignment=HorizontalAlignment.Center,Foreground=new SolidColorBrush(Color.FromRgb(23,35,62))});
+    panel.Children.Add(new TextBlock{Text=lineLabel,Margin=new Thickness(0,8,0,12),HorizontalAlignment=HorizontalAlignment.Center,Foreground=new SolidColorBrush(Color.FromRgb(47,108,226))});
+    TextBlock status=new TextBlock{Text="●  等待手机连接 · 二维码剩余 180 秒",Margin=new Thickness(0,0,0,12),FontSize=14,FontWeight=FontWeights.SemiBold,HorizontalAlignment=HorizontalAlignment.Center,Foreground=new SolidColorBrush(Color.FromRgb(221,139,42))};panel.Children.Add(status);
+    // The QR is decoded while the dialog is built, so bad data throws before any window is shown.
+    Border qrBorder=new Border{Width=292,Height=292,Padding=new Thickness(8),BorderBrush=new SolidColorBrush(Color.FromRgb(220,229,243)),BorderThickness=new Thickness(1),Child=new Image{Source=DataUrlImage(Convert.ToString(result["qr"])),Stretch=Stretch.Uniform}};panel.Children.Add(qrBorder);
+    var hint=new TextBlock{Text="请使用 Streisand 或小火箭扫码添加。二维码显示 3 分钟，禁止转发；转发可能导致隧道被窃取，发现流量异常将直接停用。",Margin=new Thickness(0,16,0,14),TextWrapping=TextWrapping.Wrap,TextAlignment=TextAlignment.Center,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(Color.FromRgb(196,75,75))};
+    panel.Children.Add(hint);
+    StackPanel downloads=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Center};
+    Button streisand=SettingButton("下载 Streisand",true);streisand.Width=150;streisand.Margin=new Thickness(0,0,8,0);streisand.Click+=delegate{try{Process.Start(new ProcessStartInfo{FileName="https://apps.apple.com/app/streisand/id6450534064",UseShellExecute=true});}catch{}};downloads.Children.Add(streisand);
+    Button rocket=SettingButton("下载小火箭",false);rocket.Width=130;rocket.Click+=delegate{try{Process.Start(new ProcessStartInfo{FileName="https://apps.apple.com/app/shadowrocket/id932747118",UseShellExecute=true});}catch{}};downloads.Children.Add(rocket);
+    panel.Children.Add(downloads);
+    // The deadline is capped at now + 180000 ms even if the server sends a later expiresAt, so the
+    // dialog never waits more than 3 minutes; a missing expiresAt falls back to the same 3
+    // minutes.
+    System.Windows.Threading.DispatcherTimer timer=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromSeconds(2)};bool checking=false,finished=false;string generatedDeviceId=Convert.ToString(result["deviceId"]);long expiresAt=Math.Min(result.ContainsKey("expiresAt")?Convert.ToInt64(result["expiresAt"]):UnixMilliseconds()+180000,UnixMilliseconds()+180000);
+    // Setting finished before stopping the timer stops any in-flight check from calling this again
+    // or switching to expired.
+    Action showConnected=delegate(){finished=true;timer.Stop();status.Text="●  手机已连接成功";status.Foreground=new SolidColorBrush(Color.FromRgb(28,157,94));qrBorder.Visibility=Visibility.Collapsed;hint.Visibility=Visibility.Collapsed;downloads.Visibility=Visibility.Collapsed;try{Refresh();}catch{}};
+    Action showExpired=delegate(){finished=true;timer.Stop();status.Text="●  二维码已过期";status.Foreground=new SolidColorBrush(Color.FromRgb(196,75,75));qrBorder.Visibility=Visibility.Collapsed;hint.Visibility=Visibility.Collapsed;downloads.Visibility=Visibility.Collapsed;try{Refresh();}catch{}};
+    timer.Tick+=delegate(object s,EventArgs e){
+      // Ticks are skipped while a status request is still in flight, so at most one check runs at
+      // a time even when a request takes longer than the 2-second interval.
+      if(finished||checking)return;
+      // Remaining time is rounded up, so 179001 ms shows as 180 seconds and the text only reaches
+      // 0 when the deadline has passed.
+      long remaining=expiresAt-UnixMilliseconds();if(remaining<=0){showExpired();return;}status.Text="●  等待手机连接 · 二维码剩余 "+Math.Ceiling(remaining/1000.0)+" 秒";
+      // The continuation runs on the UI thread and checks finished again, because the code may
+      // have expired or the dialog may have closed while the request was pending; failures and any
+      // status other than "connected" just wait for the next tick.
+      checking=true;Task.Run(delegate{return MobileDeviceConnectionStatus(generatedDeviceId);}).ContinueWith(delegate(Task<string> t2){checking=false;if(finished||t2.IsFaulted||t2.Exception!=null||t2.Result!="connected")return;showConnected();},TaskScheduler.FromCurrentSynchronizationContext());
+    };
+    // Closing the dialog stops the timer, so no more status requests are sent after the window is
+    // gone; ShowDialog blocks until then.
+    dialog.Closed+=delegate{timer.Stop();};dialog.Content=panel;timer.Start();dialog.ShowDialog();
+  }
+  /// <summary>
+  /// Device ids are compared exactly and case-sensitively; a missing "devices" or "id" key throws
+  /// instead of returning false.
+  /// </summary>
+  private static bool AccountContainsDevice(Dictionary<string,object> value,string deviceId){
+    foreach(object deviceValue in List(value["devices"])){Dictionary<string,object> device=Dict(deviceValue);if(string.Equals(Convert.ToString(device["id"]),deviceId,StringComparison.Ordinal))return true;}return false;
+  }
+  private string MobileDeviceConnectionStatus(string deviceId){
+    try{return Convert.ToString(GetJson("/api/client/mobile-devices/"+deviceId+"/status",token)["status"]);}
+    catch{return AccountContainsDevice(FetchAccount(),deviceId)?"connected":"pending";}
+  }
+  /// <summary>
+  /// Milliseconds since the Unix epoch in UTC, the same unit expiresAt is compared in.
+  /// </summary>
+  private static long UnixMilliseconds(){return(long)(DateTime.UtcNow-new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc)).TotalMilliseconds;}
+  private void ShowProtection(){OpenDetail("网络保护","轻量防劫持与防泄露，不扫描流量、不影响带宽");detailCards.Children.Add(Card("出口保护","已开启","连接时验证公网出口 IP，发现流量绕过所选线路会停止当前通道并恢复普通网络。"));detailCards.Children.Add(Card("DNS 防泄露","已开启","DNS 仅通过当前专属通道解析并验证出口，阻止本地路由器或运营商 DNS 劫持。"));detailCards.Children.Add(Card("IPv6 防泄露","已开启","连接期间阻止 IPv6 绕过专属通道；断开后立即恢复系统原有网络。"));detailCards.Children.Add(Card("系统设置保护","保持原状","不做流量扫描、不限速、不写入永久防火墙规则，也不修改现有线路参数。"));detailCards.Children.Add(Card("当前网络状态",connect.IsEnabled?"普通网络":"专属 IP 已连接",connect.IsEnabled?"当前没有运行凌境游戏加速通道。":"断开或异常退出后将自动恢复普通网络。"));}
+  private void ShowSettings(){OpenDetail("设置","客户端、设备与网络组件信息");detailCards.Children.Add(Card("自动登录","已开启","登录凭据使用当前 Windows 用户的数据保护功能加密保存。"));detailCards.Children.Add(Card("可用线路","由后台授权动态显示","客户端仅显示当前账号已授权的出口 IP；后台新增线路后会自动同步。"));detailCards.Children.Add(Card("当前设备",Environment.MachineName,"设备指纹在本机生成，不显示给其他客户。"));detailCards.Children.Add(Card("线路策略","仅显示已授权 IP · 手动选择","客户端不会显示未授权节点，也不会擅自选择或切换线路。"));detailCards.Children.Add(Card("DNS 防污染","节点专用 DNS · 自动清理缓存","避免本地路由器或运营商返回错误地址，并过滤异常 IPv6。"));detailCards.Children.Add(Card("完全异步网络任务","连接和账号刷新互不阻塞","连接期间暂停自动刷新，所有网络等待都在后台执行。"));detailCards.Children.Add(Card("客户端版本",AppVersion,"多入口容错 · 授权自动同步"));}
+  /// <summary>
+  /// Zero or negative means no record; other values are Unix milliseconds shown in local time.
+  /// </summary>
+  private static string Date(long value){return value<=0?"暂无记录":DateTimeOffset.FromUnixTimeMilliseconds(value).LocalDateTime.ToString("yyyy-MM-dd HH:mm");}
+  private void ShowSettingsSafe(){
+    OpenDetail("设置","选择线路策略与关闭窗口行为");
+    StackPanel strategy=new StackPanel();
+    strategy.Children.Add(new TextBlock{Text="线路选择策略",FontSize=15,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(Color.FromRgb(23,35,62))});
+    strategy.Children.Add(new TextBlock{Text=AutomaticMode?"当前：自动优选稳定线路":"当前：手动指定线路",Margin=new Thickness(0,10,0,14),Foreground=new SolidColorBrush(Color.FromRgb(47,108,226))});
+    Grid strategyButtons=new Grid();strategyButtons.ColumnDefinitions.Add(new ColumnDefinition());strategyButtons.ColumnDefinitions.Add(new ColumnDefinition());
+    Button auto=SettingButton("自动优选",true);Button manual=SettingButton("手动选择",false);Grid.SetColumn(manual,1);
+    strategyButtons.Children.Add(auto);strategyButtons.Children.Add(manual);strategy.Children.Add(strategyButtons);
+    strategy.Children.Add(new TextBlock{Text="自动模式只会使用后台已授权线路；当前线路失败时自动清理并尝试下一条。",TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,14,0,0),Foreground=new SolidColorBrush(Color.FromRgb(104,122,155))});
+    // The chosen mode is written to disk and the page rebuilt, so the "current" line shows the new
+    // choice.
+    auto.Click+=delegate{File.WriteAllText(RouteModeFile,"auto");ShowSettingsSafe();};
+    manual.Click+=delegate{File.WriteAllText(RouteModeFile,"manual");ShowSettingsSafe();};
+    detailCards.Children.Add(SettingsPanel(strategy));
+
+    StackPanel close=new StackPanel();
+    // A missing or unreadable file counts as "ask"; any value other than "exit" or "minimize" is
+    // also shown as ask.
+    string current="ask";try{if(File.Exists(CloseChoiceFile))current=File.ReadAllText(CloseChoiceFile).Trim();}catch{}
+    close.Children.Add(new TextBlock{Text="点击关闭按钮时",FontSize=15,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(Color.FromRgb(23,35,62))});
+    close.Children.Add(new TextBlock{Text=current=="exit"?"当前：退出程序":current=="minimize"?"当前：最小化到任务栏":"当前：每次询问",Margin=new Thickness(0,10,0,14),Foreground=new SolidColorBrush(Color.FromRgb(47,108,226))});
+    Grid buttons=new Grid();buttons.ColumnDefinitions.Add(new ColumnDefinition());buttons.ColumnDefinitions.Add(new ColumnDefinition());buttons.ColumnDefinitions.Add(new ColumnDefinition());
+    Button ask=SettingButton("每次询问",true);Button background=SettingButton("后台运行",false);Button exit=SettingButton("退出程序",false);Grid.SetColumn(background,1);Grid.SetColumn(exit,2);
+    buttons.Children.Add(ask);buttons.Children.Add(background);buttons.Children.Add(exit);close.Children.Add(buttons);
+    // Asking is stored as the absence of the file, so it is deleted rather than written.
+    ask.Click+=delegate{try{File.Delete(CloseChoiceFile);}catch{}ShowSettingsSafe();};
+    background.Click+=delegate{File.WriteAllText(CloseChoiceFile,"minimize");ShowSettingsSafe();};
+    exit.Click+=delegate{File.WriteAllText(CloseChoiceFile,"exit");ShowSettingsSafe();};
+    detailCards.Children.Add(SettingsPanel(close));
+    detailCards.Children.Add(Card("连接保护","可停止 · 有超时 · 自动回退","连接期间再次点击蓝色圆形按钮即可停止。"));
+    detailCards.Children.Add(Card("客户端版本","2.6.0","线路已切换 TCP/TLS 智能加速通道。"));
+  }
+  private void ShowSettingsStable(){
+    OpenDetail("设置","线路连接与关闭窗口行为");
+    detailCards.Children.Add(Card("可用线路","由后台授权动态显示","客户端仅显示当前账号已授权的出口 IP；后台新增线路后会自动同步。"));
+    detailCards.Children.Add(Card("线路选择","手动选择已授权出口 IP","客户端严格连接当前选中的 IP，不会擅自切换到其他线路。"));
+    StackPanel close=new StackPanel();
+    string current="ask";try{if(File.Exists(CloseChoiceFile))current=File.ReadAllText(CloseChoiceFile).Trim();}catch{}
+    close.Children.Add(new TextBlock{Text="点击关闭按钮时",FontSize=15,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(Color.FromRgb(23,35,62))});
+    close.Children.Add(new TextBlock{Text=current=="exit"?"当前：退出程序":current=="minimize"?"当前：隐藏到系统托盘":"当前：每次询问",Margin=new Thickness(0,10,0,14),Foreground=new SolidColorBrush(Color.FromRgb(47,108,226))});
+    Grid buttons=new Grid();buttons.ColumnDefinitions.Add(new ColumnDefinition());buttons.ColumnDefinitions.Add(new ColumnDefinition());buttons.ColumnDefinitions.Add(new ColumnDefinition());
+    Button ask=SettingButton("每次询问",true);Button background=SettingButton("后台运行",false);Button exit=SettingButton("退出程序",false);Grid.SetColumn(background,1);Grid.SetColumn(exit,2);
+    buttons.Children.Add(ask);buttons.Children.Add(background);buttons.Children.Add(exit);close.Children.Add(buttons);
+    ask.Click+=delegate{try{File.Delete(CloseChoiceFile);}catch{}ShowSettingsStable();};
+    background.Click+=delegate{File.WriteAllText(CloseChoiceFile,"minimize");ShowSettingsStable();};
+    exit.Click+=delegate{File.WriteAllText(CloseChoiceFile,"exit");ShowSettingsStable();};
+    detailCards.Children.Add(SettingsPanel(close));
+    detailCards.Children.Add(Card("连接保护","可停止 · 独立超时 · 自动恢复","连接失败或取消时只清理当前凌境游戏加速通道并恢复普通网络。"));
+    detailCards.Children.Add(Card("客户端版本",AppVersion,"多入口容错 · 失败自动恢复普通网络"));
+  }
+  /// <summary>
+  /// Shows the protection cards without the last one, the network-status card, since ShowProtection
+  /// adds that card last.
+  /// </summary>
+  private void ShowProtectionClean(){ShowProtection();if(detailCards.Children.Count>0)detailCards.Children.RemoveAt(detailCards.Children.Count-1);}
+  /// <summary>
+  /// An account with no lines shows one placeholder card and no line cards.
+  /// </summary>
+  private void ShowLineDetails(){OpenDetail("线路详情","查看每条专属 IP 的服务状态、套餐流量与到期时间");ArrayList values=List(account["lines"]);if(values.Count==0){detailCards.Children.Add(Card("暂无专属 IP","尚未购买","购买完成并由技术人员搭建后会自动显示。"));return;}foreach(object value in values)detailCards.Children.Add(LineDetailCard(Dict(value)));}
+}
