@@ -48,7 +48,7 @@ public sealed partial class AtlasWindow : Window{
   await lifecycleGate.WaitAsync();
   // The window only closes after network restoration succeeds; if it throws, the catch re-arms the
   // flags and clocks so the user can retry instead of exiting with settings unrestored.
-  try{tunnelState=TunnelState.Disconnecting;await Task.Run(TunnelCleanup.RestoreNetworkUnlessUdpTakeover);tunnelState=TunnelState.Disconnected;}
+  try{tunnelState=TunnelState.Disconnecting;await Task.Run(VerifyCleanupForMaintenanceSafe);tunnelState=TunnelState.Disconnected;}
   finally{lifecycleGate.Release();}
   // allowExit is set just before Close so a closing handler can tell this path from a user close;
   // the tray icon is hidden first so no stale icon stays in the notification area.
@@ -62,7 +62,7 @@ public sealed partial class AtlasWindow : Window{
   await lifecycleGate.WaitAsync();
   try{
   tunnelState=TunnelState.Disconnecting;recovering=false;
-  await Task.Run(TunnelCleanup.RestoreNetworkUnlessUdpTakeover);
+  await Task.Run(VerifyCleanupForMaintenanceSafe);
   tunnelState=TunnelState.Disconnected;ResetDisconnectedSafe();if(refreshClock!=null)refreshClock.Stop();
   // Token and cached authorization are cleared only after the tunnel is down; if restoration
   // throws, the account stays signed in and the catch reports it.
@@ -74,7 +74,7 @@ public sealed partial class AtlasWindow : Window{
   string username=null,password=null;
   // The epoch is captured before the request; every later step checks it so a newer login, logout
   // or exit supersedes this attempt.
-  if(authBusy||shuttingDown||updateCheckBusy)return;username=user.Text;password=pass.Password;int epoch=++authEpoch;SetAuthBusy(true);ErrorReporting.SetLoginAttempt(username);
+  if(authBusy||shuttingDown||updateCheckBusy)return;username=user.Text;password=pass.Password;if(string.IsNullOrWhiteSpace(username)||password.Length==0){ShowOwnedMessage("请输入账号和密码。","登录未完成",MessageBoxButton.OK,MessageBoxImage.Information);return;}int epoch=++authEpoch;SetAuthBusy(true);ErrorReporting.SetLoginAttempt(username);
   try{string key;Keys();key=publicKey;var r=await Task.Run(()=>Post("/api/client/login",new Dictionary<string,object>{{"username",username},{"password",password},{"deviceId",Fingerprint()},{"deviceName",Environment.MachineName},{"platform","Windows"},{"publicKey",key},{"clientVersion",AppVersion}},"",12000));
    // A superseded or shutting-down attempt returns without touching state, and the finally leaves
    // authBusy to whoever owns the current epoch.

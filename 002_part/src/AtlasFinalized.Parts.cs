@@ -20,7 +20,7 @@ public sealed partial class AtlasWindow : System.Windows.Window {
         int generation=protectionGeneration;
         healthBusy=true;
         try{
-            bool localOnLink=await Task.Run(LocalInternetReachable);
+            bool localOnLink=await Task.Run(CheckPhysicalNetwork);
             // The generation is checked again after each await so that a result from before a
             // reconnect or disarm is dropped.
             if(!HealthCheckCurrent(generation))return;
@@ -133,11 +133,11 @@ public sealed partial class AtlasWindow : System.Windows.Window {
                 live.Text="专线恢复失败 · 即将重试（"+localRecoveryAttempts+"/3）";
                 return;
             }
-            await EnterProtectedFaultLockedAsync(fault);
+            await HandleTunnelExitAsync(fault);
         }finally{
             recovering=false;
             lifecycleGate.Release();
         }
     }
-    async Task EnterProtectedFaultAsync(int failedGeneration){await lifecycleGate.WaitAsync();try{if(HealthCheckCurrent(failedGeneration))await EnterProtectedFaultLockedAsync("");}finally{lifecycleGate.Release();}}
+    async Task EnterProtectedFaultAsync(int failedGeneration){await lifecycleGate.WaitAsync();try{if(HealthCheckCurrent(failedGeneration))await HandleTunnelExitAsync("");}finally{lifecycleGate.Release();}}
 }

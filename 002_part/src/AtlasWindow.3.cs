@@ -3,7 +3,7 @@ public sealed partial class AtlasWindow : Window {
   private void GenerateMobileQrSafe(MobileLineChoice choice,string deviceName,Button button){
     // The request runs off the UI thread; the continuation is marshalled back to it, so the button
     // and dialogs may be touched there.
-    Task.Run(delegate{return Get("/api/client/lines/"+Int(choice.LineId)+"/mobile-profile?deviceName="+Uri.EscapeDataString(deviceName));}).ContinueWith(delegate(Task<Dictionary<string,object>> t2){
+    Task.Run(delegate{return GetJson("/api/client/lines/"+Long(choice.Id)+"/mobile-profile?deviceName="+Uri.EscapeDataString(deviceName),token);}).ContinueWith(delegate(Task<Dictionary<string,object>> t2){
       // The button is re-enabled before the outcome is checked, so it comes back after both
       // success and failure.
       button.IsEnabled=true;button.Content="生成二维码";
@@ -12,9 +12,9 @@ public sealed partial class AtlasWindow : Window {
       }
       Dictionary<string,object>r=t2.Result;
       ShowMobileQrDialog(r,choice.Label);
-      MessageBox.Show("VLESS 二维码已生成。请用 Streisand / 小火箭扫码连接：\n节点端口："+Int(r["port"]),"手游加速");
+      MessageBox.Show("VLESS 二维码已生成。请用 Streisand / 小火箭扫码连接：\n节点端口："+Long(r["port"]),"手游加速");
       // A failed refresh after success is swallowed so it cannot hide the QR result already shown.
-      try{Refresh();}catch{}
+      try{RefreshAccountAsync();}catch{}
     },TaskScheduler.FromCurrentSynchronizationContext());
   }
   /// <summary>
@@ -39,16 +39,10 @@ public sealed partial class AtlasWindow : Window {
         var reset=SettingButton("重置手机密钥",false);reset.Width=132;reset.Height=38;reset.HorizontalAlignment=HorizontalAlignment.Right;reset.VerticalAlignment=VerticalAlignment.Center;reset.Margin=new Thickness(0,0,24,16);reset.Background=new SolidColorBrush(Color.FromRgb(210,64,78));reset.Foreground=Brushes.White;reset.FontWeight=FontWeights.SemiBold;
         // The line choice is read at click time from the first ComboBox in the panel; if there is
         // none, null is passed on.
-        reset.Click+=delegate{var combo=LogicalDescendants(detailCards).OfType<ComboBox>().FirstOrDefault();ResetAllMobileDevicesSafe(combo==null?null:combo.SelectedItem as MobileLineChoice,reset);};
+        reset.Click+=delegate{var combo=LogicalDescendants(detailCards).OfType<ComboBox>().FirstOrDefault();ResetMobileKeys(combo==null?null:combo.SelectedItem as MobileLineChoice,reset);};
         Panel.SetZIndex(reset,5);first.Children.Add(reset);
       }
     }
-  }
-  /// <summary>
-  /// Depth-first, lazy walk of the logical tree: each child is yielded before its own descendants.
-  /// </summary>
-  private IEnumerable<DependencyObject> LogicalDescendants(DependencyObject root){
-    foreach(DependencyObject child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>()){yield return child;foreach(DependencyObject descendant in LogicalDescendants(child))yield return descendant;}
   }
   private BitmapImage DataUrlImage(string value){
     // Expects a data URL and decodes only the part after the first comma as Base64; a null, empty
@@ -81,8 +75,8 @@ public sealed partial class AtlasWindow : Window {
     System.Windows.Threading.DispatcherTimer timer=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromSeconds(2)};bool checking=false,finished=false;string generatedDeviceId=Convert.ToString(result["deviceId"]);long expiresAt=Math.Min(result.ContainsKey("expiresAt")?Convert.ToInt64(result["expiresAt"]):UnixMilliseconds()+180000,UnixMilliseconds()+180000);
     // Setting finished before stopping the timer stops any in-flight check from calling this again
     // or switching to expired.
-    Action showConnected=delegate(){finished=true;timer.Stop();status.Text="●  手机已连接成功";status.Foreground=new SolidColorBrush(Color.FromRgb(28,157,94));qrBorder.Visibility=Visibility.Collapsed;hint.Visibility=Visibility.Collapsed;downloads.Visibility=Visibility.Collapsed;try{Refresh();}catch{}};
-    Action showExpired=delegate(){finished=true;timer.Stop();status.Text="●  二维码已过期";status.Foreground=new SolidColorBrush(Color.FromRgb(196,75,75));qrBorder.Visibility=Visibility.Collapsed;hint.Visibility=Visibility.Collapsed;downloads.Visibility=Visibility.Collapsed;try{Refresh();}catch{}};
+    Action showConnected=delegate(){finished=true;timer.Stop();status.Text="●  手机已连接成功";status.Foreground=new SolidColorBrush(Color.FromRgb(28,157,94));qrBorder.Visibility=Visibility.Collapsed;hint.Visibility=Visibility.Collapsed;downloads.Visibility=Visibility.Collapsed;try{RefreshAccountAsync();}catch{}};
+    Action showExpired=delegate(){finished=true;timer.Stop();status.Text="●  二维码已过期";status.Foreground=new SolidColorBrush(Color.FromRgb(196,75,75));qrBorder.Visibility=Visibility.Collapsed;hint.Visibility=Visibility.Collapsed;downloads.Visibility=Visibility.Collapsed;try{RefreshAccountAsync();}catch{}};
     timer.Tick+=delegate(object s,EventArgs e){
       // Ticks are skipped while a status request is still in flight, so at most one check runs at
       // a time even when a request takes longer than the 2-second interval.
@@ -152,7 +146,7 @@ public sealed partial class AtlasWindow : Window {
     detailCards.Children.Add(Card("连接保护","可停止 · 有超时 · 自动回退","连接期间再次点击蓝色圆形按钮即可停止。"));
     detailCards.Children.Add(Card("客户端版本","2.6.0","线路已切换 TCP/TLS 智能加速通道。"));
   }
-  private void ShowSettingsStable(){
+  private void ShowSettingsFinal(){
     OpenDetail("设置","线路连接与关闭窗口行为");
     detailCards.Children.Add(Card("可用线路","由后台授权动态显示","客户端仅显示当前账号已授权的出口 IP；后台新增线路后会自动同步。"));
     detailCards.Children.Add(Card("线路选择","手动选择已授权出口 IP","客户端严格连接当前选中的 IP，不会擅自切换到其他线路。"));
@@ -163,12 +157,13 @@ public sealed partial class AtlasWindow : Window {
     Grid buttons=new Grid();buttons.ColumnDefinitions.Add(new ColumnDefinition());buttons.ColumnDefinitions.Add(new ColumnDefinition());buttons.ColumnDefinitions.Add(new ColumnDefinition());
     Button ask=SettingButton("每次询问",true);Button background=SettingButton("后台运行",false);Button exit=SettingButton("退出程序",false);Grid.SetColumn(background,1);Grid.SetColumn(exit,2);
     buttons.Children.Add(ask);buttons.Children.Add(background);buttons.Children.Add(exit);close.Children.Add(buttons);
-    ask.Click+=delegate{try{File.Delete(CloseChoiceFile);}catch{}ShowSettingsStable();};
-    background.Click+=delegate{File.WriteAllText(CloseChoiceFile,"minimize");ShowSettingsStable();};
-    exit.Click+=delegate{File.WriteAllText(CloseChoiceFile,"exit");ShowSettingsStable();};
+    ask.Click+=delegate{try{File.Delete(CloseChoiceFile);}catch{}ShowSettingsFinal();};
+    background.Click+=delegate{File.WriteAllText(CloseChoiceFile,"minimize");ShowSettingsFinal();};
+    exit.Click+=delegate{File.WriteAllText(CloseChoiceFile,"exit");ShowSettingsFinal();};
     detailCards.Children.Add(SettingsPanel(close));
     detailCards.Children.Add(Card("连接保护","可停止 · 独立超时 · 自动恢复","连接失败或取消时只清理当前凌境游戏加速通道并恢复普通网络。"));
     detailCards.Children.Add(Card("客户端版本",AppVersion,"多入口容错 · 失败自动恢复普通网络"));
+    AddErrorReportingSettings();
   }
   /// <summary>
   /// Shows the protection cards without the last one, the network-status card, since ShowProtection

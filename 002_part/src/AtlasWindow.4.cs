@@ -392,7 +392,7 @@ catch(WebException ex)
 {
 DiagnosticFault.Attach(ex,DiagnosticEndpoint(candidate.Key),path,operationId,DiagnosticFault.Slot(candidate.Key));
 DiagnosticFault.BindIdentity(ex,requestIdentity[0],requestIdentity[1]);
-ErrorReporting.CaptureException(ex,path.Contains("connect-config")?"request_config":path.Contains("login")?"login":path.Contains("register")?"register":"runtime",attemptWatch.ElapsedMilliseconds,attempts,TunnelComponentAliveSafe(),ManagedTunnelAdapterAliveSafe(),DiagnosticFault.NodeSlot(lineId));
+ErrorReporting.CaptureException(ex,path.Contains("connect-config")?"request_config":path.Contains("login")?"login":path.Contains("register")?"register":"runtime",attemptWatch.ElapsedMilliseconds,attempts,AnySingBoxAlive(),ManagedTunnelAdapterAliveSafe(),DiagnosticFault.NodeSlot(lineId));
 last=ex;
 // Authorization failures from a standby are only counted for bootstrap credentials, so one standby
 // cannot end the session on its own.
@@ -531,7 +531,7 @@ void RequestWatchdogCleanupSafe()
 {
 try
 {
-string dir=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"ZenbeTra");
+string dir=CommonDataDir;
 Directory.CreateDirectory(dir);
 File.WriteAllText(Path.Combine(dir,"cleanup.request"),DateTime.UtcNow.ToString("O"));
 }

@@ -29,7 +29,7 @@ public sealed partial class AtlasWindow : Window
 {
     private void WaitForWatchdogCleanupSafe(int timeout)
     {
-        string watchdogRequest = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ZenbeTra", "cleanup.request");
+        string watchdogRequest = Path.Combine(CommonDataDir, "cleanup.request");
         // Environment.TickCount wraps about every 24.9 days. Near the wrap, end can overflow to
         // negative and the loop ends at once; the same applies to the other TickCount deadlines
         // here.
@@ -195,7 +195,7 @@ public sealed partial class AtlasWindow : Window
 
     private bool WaitManagedTunnelAdapterSafe(int timeout)
     {
-        return ConnectionChecks.WaitForReady(ManagedTunnelAdapterAliveSafe, TunnelComponentAliveSafe, CheckCancelled, timeout);
+        return ConnectionChecks.WaitForReady(ManagedTunnelAdapterAliveSafe, AnySingBoxAlive, CheckCancelled, timeout);
     }
 
     private bool WaitManagedTunnelAdapterDownSafe(int timeout)
@@ -214,19 +214,19 @@ public sealed partial class AtlasWindow : Window
     {
         // Exit verification needs the adapter up first. The message tells an init timeout apart
         // from a core that died.
-        if (!WaitManagedTunnelAdapterSafe(12000)) throw new Exception(TunnelComponentAliveSafe() ? "虚拟网卡初始化超时" : "连接组件启动后异常退出");
+        if (!WaitManagedTunnelAdapterSafe(12000)) throw new Exception(AnySingBoxAlive() ? "虚拟网卡初始化超时" : "连接组件启动后异常退出");
         connectionStage = "verify_exit";
         Stopwatch exitClock = Stopwatch.StartNew();
         try
         {
-            return ConnectionChecks.VerifyExit(() => DetectPublicIpForExpected(expected), expected, TunnelComponentAliveSafe, CheckCancelled, 15000);
+            return ConnectionChecks.VerifyExit(() => DetectPublicIpForExpected(expected), expected, AnySingBoxAlive, CheckCancelled, 15000);
         }
         finally
         {
             // Slow verification (5 s or more) is reported even when it throws, which is why this
             // sits in finally.
             if (exitClock.ElapsedMilliseconds >= 5000L)
-                ErrorReporting.Capture("slow_connect", "verify_exit", exitClock.ElapsedMilliseconds, 0, TunnelComponentAliveSafe(), ManagedTunnelAdapterAliveSafe(), -1, -1);
+                ErrorReporting.Capture("slow_connect", "verify_exit", exitClock.ElapsedMilliseconds, 0, AnySingBoxAlive(), ManagedTunnelAdapterAliveSafe(), -1, -1);
         }
     }
 
@@ -454,7 +454,7 @@ public sealed partial class AtlasWindow : Window
                 TunnelDeviceState state = NativeTunDevice.Read(interfaceName);
                 // -1 stands for "unknown" in the problem and status fields. 20000 matches the
                 // adapter wait timeout used in LaunchAcceleratorUncheckedSafe.
-                ErrorReporting.Capture(state.Problem != 0 ? "driver_load" : "tun_timeout", "wait_adapter", 20000, 0, TunnelComponentAliveSafe(), ManagedTunnelAdapterAliveSafe(), state.Known ? (int)state.Problem : -1, state.ProblemStatus.HasValue ? state.ProblemStatus.Value : -1L);
+                ErrorReporting.Capture(state.Problem != 0 ? "driver_load" : "tun_timeout", "wait_adapter", 20000, 0, AnySingBoxAlive(), ManagedTunnelAdapterAliveSafe(), state.Known ? (int)state.Problem : -1, state.ProblemStatus.HasValue ? state.ProblemStatus.Value : -1L);
                 WriteConnectionDiagnosticSafe(lineId, 0, "event=adapter_timeout " + state.Summary);
                 if (state.Known && state.Present && state.Problem != 0) return "连接组件已启动，但虚拟网卡初始化超时（Windows 设备错误码 " + state.Problem + "）";
             }
@@ -472,11 +472,6 @@ public sealed partial class AtlasWindow : Window
         if (AnySingBoxAlive()) throw new Exception("连接组件仍未退出，网络恢复未完成");
     }
 
-    private static bool MayUseCachedRecoverySafe(Exception ex)
-    {
-        return ChannelHealthRollbackModule.MayUseLastKnownGood(ex);
-    }
-
     private async void ExitApplication()
     {
         try
@@ -489,30 +484,6 @@ public sealed partial class AtlasWindow : Window
         }
         catch { }
         Close();
-    }
-
-    private async void Logout()
-    {
-        if (token == null) return;
-        await DisconnectForAccountChangeAsync();
-        Pulse("account", "info");
-        Dictionary<string, object> data = await Task.Run(() => Post("https://api.gateway.example/api/v1/app/auth/logout", new Dictionary<string, object> { { "token", token } }));
-        Audit(Dict(data["challenge"]));
-        // Local credentials are cleared only after the server logout and the audit succeed. If
-        // Post throws, the async void lets the exception escape and the session file survives.
-        token = null; account = null; lineId = null;
-        try { File.Delete(SessionFile); } catch { }
-        DeleteLocalAuthorizationSafe();
-        lines.Children.Clear(); detailCards.Children.Clear();
-        login.Visibility = Visibility.Visible;
-        Status("已安全退出账号", "gray");
-        if (Visibility != Visibility.Visible)
-        {
-            Show();
-            WindowState = WindowState.Normal;
-            Activate();
-            Logo(true);
-        }
     }
 
     private void LaunchAcceleratorSafe(string exe, string cfg)
@@ -540,176 +511,6 @@ public sealed partial class AtlasWindow : Window
         this.N<Button>("RegisterButton").IsEnabled = !value;
         user.IsEnabled = !value;
         pass.IsEnabled = !value;
-    }
-
-    private async void Login()
-    {
-        if (string.IsNullOrWhiteSpace(user.Text) || pass.Password.Length == 0) { Status("请输入账号和密码", "red"); return; }
-        try { CheckDeviceProtection("登录"); } catch (Exception ex) { ShowDeviceRegistration(ex.Message); return; }
-        SetAuthBusy(true); Status("登录中…", "yellow");
-        try
-        {
-            LogStratyaModule.Info("AUTH", "login.start", new Dictionary<string, object> { { "username", user.Text.Trim() }, { "fingerprint", Fingerprint() } });
-            Dictionary<string, object> data = await Task.Run(() => Post("https://api.gateway.example/api/v1/app/auth/login", new Dictionary<string, object> { { "username", user.Text.Trim() }, { "password", pass.Password }, { "fingerprint", Fingerprint() }, { "platform", "windows" }, { "clientName", "ZenbeTra Windows" } }));
-            Audit(Dict(data["challenge"]));
-            token = Convert.ToString(data["token"]);
-            account = Dict(data["account"]);
-            SaveAccountCacheSafe();
-            SaveSession();
-            LogStratyaModule.Info("AUTH", "login.success", new Dictionary<string, object> { { "username", user.Text.Trim() }, { "status", Convert.ToString(account["status"]) }, { "lineCount", List(account["lines"]).Count }, { "tokenLength", token == null ? 0 : token.Length } });
-            try
-            {
-                Show();
-                FormAnimationModule.RevealDashboard();
-                Render(account);
-                BootstrapReadinessModule.Complete(true);
-                FormAnimationModule.CompleteLoginToHome(Logo, true);
-                SetAuthBusy(false);
-                Status("已就绪", "gray");
-            }
-            catch
-            {
-                SetAuthBusy(false);
-                Logout();
-            }
-        }
-        catch (Exception ex)
-        {
-            SetAuthBusy(false);
-            if (ShowDeviceRegistrationIfUnregistered(ex.Message))
-            {
-                Status("请先完成设备注册", "red");
-                return;
-            }
-            Status(Error(ex), "red");
-            WarningBox("登录失败", ex.Message);
-        }
-    }
-
-    private async void Register()
-    {
-        string u = registerUser.Text.Trim(), p = registerPass.Password, c = registerConfirm.Password;
-        if (string.IsNullOrWhiteSpace(u) || string.IsNullOrWhiteSpace(p) || string.IsNullOrWhiteSpace(c)) { ShowRegister(); registerStatus.Text = "请完整填写账号和密码"; registerStatus.Foreground = Brushes.Red; return; }
-        if (p != c) { ShowRegister(); registerStatus.Text = "两次输入的密码不一致"; registerStatus.Foreground = Brushes.Red; return; }
-        try { CheckDeviceProtection("注册"); } catch (Exception ex) { ShowDeviceRegistration(ex.Message); return; }
-        SetAuthBusy(true); registerStatus.Text = "提交注册申请中…"; registerStatus.Foreground = Brushes.Goldenrod;
-        try
-        {
-            var data = await Task.Run(() => Post("https://api.gateway.example/api/v1/app/auth/register", new Dictionary<string, object> { { "username", u }, { "password", p }, { "fingerprint", Fingerprint() }, { "platform", "windows" }, { "clientName", "ZenbeTra Windows" } }));
-            user.Text = u; pass.Password = "";
-            registerPass.Password = ""; registerConfirm.Password = "";
-            registerStatus.Text = "申请提交成功，请等待管理员审核"; registerStatus.Foreground = Brushes.Green;
-        }
-        catch (Exception ex)
-        {
-            Status(Error(ex), "red");
-            if (ShowDeviceRegistrationIfUnregistered(ex.Message))
-            {
-                registerStatus.Text = "请先完成设备注册"; registerStatus.Foreground = Brushes.Red;
-                return;
-            }
-            registerStatus.Text = ex.Message; registerStatus.Foreground = Brushes.Red;
-        }
-        finally { SetAuthBusy(false); }
-    }
-
-    private async Task TryRestoreAsync()
-    {
-        BootstrapReadinessModule.BeginRestore();
-        long bootId = BootstrapReadinessModule.CurrentId;
-        if (!File.Exists(SessionFile))
-        {
-            BootstrapReadinessModule.Complete(false);
-            login.Visibility = Visibility.Visible;
-            if (Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsVisible) == null) Show();
-            return;
-        }
-        login.Visibility = Visibility.Collapsed;
-        Status("正在恢复登录…", "yellow");
-        try
-        {
-            byte[] encrypted = File.ReadAllBytes(SessionFile);
-            string value;
-            // Sessions in an old protection format are rewritten in the current format before use.
-            // The plaintext buffer is cleared, but the decoded string stays in memory.
-            if (LoginAuthorizationModule.NeedsMigration(encrypted))
-            {
-                byte[] original = LoginAuthorizationModule.Unprotect(encrypted);
-                value = Encoding.UTF8.GetString(original);
-                Array.Clear(original, 0, original.Length);
-                Reliability.AtomicWrite(SessionFile, LoginAuthorizationModule.Protect(Encoding.UTF8.GetBytes(value)));
-            }
-            else value = Encoding.UTF8.GetString(LoginAuthorizationModule.Unprotect(encrypted));
-            string[] parts = value.Split(new[] { '\n' });
-            if (parts.Length < 4) throw new Exception("本地登录缓存已损坏");
-            token = parts[0]; privateKey = parts[1]; publicKey = parts[2]; user.Text = parts[3];
-            Dictionary<string, object> cachedAccount = LoadAccountCacheSafe();
-            // A fresh cache lets the dashboard show at once. The server session call below still
-            // runs and replaces the account, so the cache only decides how fast the UI appears.
-            if (cachedAccount != null)
-            {
-                account = cachedAccount;
-                Show();
-                FormAnimationModule.RevealDashboard();
-                Status("已恢复账号…", "yellow");
-                await Task.Run(() => BootstrapReadinessModule.RestorePendingRequest(bootId));
-                CheckUpdate();
-            }
-            Dictionary<string, object> freshData = await Task.Run(() => Post("https://api.gateway.example/api/v1/app/auth/session", new Dictionary<string, object> { { "token", token }, { "fingerprint", Fingerprint() }, { "clientName", "ZenbeTra Windows" } }));
-            Audit(Dict(freshData["challenge"]));
-            account = Dict(freshData["account"]);
-            SaveAccountCacheSafe();
-            SaveSession();
-            if (cachedAccount == null)
-            {
-                Show();
-                FormAnimationModule.RevealDashboard();
-            }
-            Render(account);
-            BootstrapReadinessModule.Complete(true);
-            login.Visibility = Visibility.Collapsed;
-            Logo("home", "red");
-            FormAnimationModule.CompleteLoginToHome(Logo, cachedAccount == null);
-            if (cachedAccount == null)
-            {
-                Status("已就绪", "gray");
-                BootstrapReadinessModule.RestorePendingRequest(bootId);
-                CheckUpdate();
-            }
-            else Status("已恢复登录", "gray");
-        }
-        catch (Exception ex)
-        {
-            Dictionary<string, object> cachedAccount = LoadAccountCacheSafe();
-            // Only when the failure class allows last-known-good does the cached account stay on
-            // screen. Credentials are dropped anyway, so the user can see the account but must
-            // sign in again to connect.
-            if (cachedAccount != null && MayUseCachedRecoverySafe(ex))
-            {
-                token = null; privateKey = null; publicKey = null;
-                account = cachedAccount;
-                Show();
-                FormAnimationModule.RevealDashboard();
-                Render(account);
-                BootstrapReadinessModule.Complete(true);
-                login.Visibility = Visibility.Collapsed;
-                Logo("home", "red");
-                FormAnimationModule.CompleteLoginToHome(Logo, false);
-                Status("网络恢复，请重新连接", "gray");
-                BootstrapReadinessModule.RestorePendingRequest(bootId);
-            }
-            else
-            {
-                // Any other failure wipes both the session and the cache files, so the next start
-                // shows the login form.
-                token = null; privateKey = null; publicKey = null; account = null; lineId = null;
-                DeleteLocalAuthorizationSafe();
-                login.Visibility = Visibility.Visible;
-                Show();
-                Status("网络恢复，请重新登录", "red");
-                BootstrapReadinessModule.Complete(false);
-            }
-        }
     }
 
     private void AddErrorReportingSettings()
@@ -775,7 +576,7 @@ public sealed partial class AtlasWindow : Window
     private void ReportSlowPhaseSafe(string stage, Stopwatch elapsed)
     {
         if (elapsed.ElapsedMilliseconds >= 4000)
-            ErrorReporting.Capture("slow_connect", stage, elapsed.ElapsedMilliseconds, 0, TunnelComponentAliveSafe(), ManagedTunnelAdapterAliveSafe(), -1, -1);
+            ErrorReporting.Capture("slow_connect", stage, elapsed.ElapsedMilliseconds, 0, AnySingBoxAlive(), ManagedTunnelAdapterAliveSafe(), -1, -1);
     }
 
     private bool? LaunchedAcceleratorAliveSafe()
@@ -834,7 +635,7 @@ public sealed partial class AtlasWindow : Window
 
     private bool WaitStartupAdapterReadySafe(int timeout)
     {
-        return TunStartPolicy.WaitReady(TunnelComponentAliveSafe, ManagedTunnelAdapterAliveSafe, () => NativeTunDevice.Read(startupAdapterName), CheckCancelled, timeout);
+        return TunStartPolicy.WaitReady(AnySingBoxAlive, ManagedTunnelAdapterAliveSafe, () => NativeTunDevice.Read(startupAdapterName), CheckCancelled, timeout);
     }
 
     private void EnsureNoOldCoreSafe(string exe)

@@ -28,7 +28,7 @@ public sealed partial class AtlasWindow : Window {
             disconnect.Content = "恢复本机 IP";
             disconnect.Visibility = Visibility.Visible;
             connect.IsEnabled = false;
-            await Task.Run(new Action(er));
+            await Task.Run(new Action(CleanupTunnelStep));
             // The loop returns at once if one is already running, so repeated faults never start a
             // second one.
             StartProtectedRecoveryLoop();
@@ -40,7 +40,7 @@ public sealed partial class AtlasWindow : Window {
         }
 
         live.Text = "通道已退出，正在恢复网络";
-        await Task.Run(new Action(es));
+        await Task.Run(new Action(CleanupTunnelFinal));
         tunnelState = TunnelState.Disconnected;
         ResetDisconnectedSafe();
         live.Text = string.IsNullOrEmpty(failure) ? "未连接 · 普通网络已恢复" : "专线恢复失败 · 普通网络已恢复";
@@ -95,7 +95,7 @@ public sealed partial class AtlasWindow : Window {
                     try {
                         // An exception from the reconnect leaves result empty, and that counts as
                         // a failed attempt. The loop then counts down from five seconds again.
-                        result = await Task.Run(new Func<string>(et));
+                        result = await Task.Run(new Func<string>(RunConnectWorkflow));
                     } catch {
                     }
 

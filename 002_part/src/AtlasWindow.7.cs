@@ -20,128 +20,6 @@ using System.Windows.Threading;
 using WinForms = System.Windows.Forms;
 public sealed partial class AtlasWindow : Window
 {
-    #region 扫码登录
-    private void StartMobileQrLogin()
-    {
-        UIElement qrCode;
-        StackPanel downloads;
-        string generatedDeviceId;
-        long expiresAt;
-        if (!BuildMobileQrLoginPanel(out qrCode, out downloads, out generatedDeviceId, out expiresAt)) return;
-
-        GameAcceleratorStyle.QrCredentialWindow window = new GameAcceleratorStyle.QrCredentialWindow
-        {
-            Owner = this,
-            Width = 720,
-            Height = 560,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner
-        };
-        StackPanel content = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(28) };
-        Border qrBorder = new Border
-        {
-            Width = 220,
-            Height = 220,
-            Background = Brushes.White,
-            BorderBrush = new SolidColorBrush(Color.FromRgb(225, 229, 238)),
-            BorderThickness = new Thickness(1),
-            Child = qrCode
-        };
-        System.Windows.Controls.TextBlock help = new System.Windows.Controls.TextBlock
-        {
-            Text = "在手机 App 中扫描左侧二维码，并按提示同意授权；同意后即可使用 App 出号并登录客户端。",
-            Width = 250,
-            Margin = new Thickness(28, 0, 0, 0),
-            TextWrapping = TextWrapping.Wrap,
-            VerticalAlignment = VerticalAlignment.Center,
-            FontSize = 15
-        };
-        System.Windows.Controls.TextBlock status = new System.Windows.Controls.TextBlock
-        {
-            Text = "●  等待手机连接",
-            HorizontalAlignment = HorizontalAlignment.Center,
-            Margin = new Thickness(0, 20, 0, 0),
-            FontSize = 14
-        };
-        content.Children.Add(qrBorder);
-        content.Children.Add(help);
-        StackPanel root = new StackPanel();
-        root.Children.Add(status);
-        root.Children.Add(content);
-        if (downloads != null) root.Children.Add(downloads);
-        window.Content = root;
-
-        DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        bool checking = false;
-        bool finished = false;
-        Action showConnected = delegate
-        {
-            finished = true;
-            timer.Stop();
-            status.Text = "●  已连接 · 手机通道已启用";
-            status.Foreground = new SolidColorBrush(Color.FromRgb(25, 157, 99));
-            qrBorder.Background = new SolidColorBrush(Color.FromRgb(236, 250, 244));
-            qrBorder.BorderBrush = new SolidColorBrush(Color.FromRgb(151, 222, 192));
-            qrBorder.Child = new System.Windows.Controls.TextBlock
-            {
-                Text = "✓\n已连接",
-                TextAlignment = TextAlignment.Center,
-                VerticalAlignment = VerticalAlignment.Center,
-                HorizontalAlignment = HorizontalAlignment.Center,
-                FontSize = 28,
-                FontWeight = FontWeights.Bold,
-                Foreground = new SolidColorBrush(Color.FromRgb(25, 157, 99))
-            };
-            help.Text = "手机通道已启用，本次二维码窗口已关闭。";
-            if (downloads != null) downloads.Visibility = Visibility.Collapsed;
-            RefreshAccountAsync();
-        };
-        Action showExpired = delegate
-        {
-            finished = true;
-            timer.Stop();
-            status.Text = "●  二维码已失效";
-            status.Foreground = new SolidColorBrush(Color.FromRgb(196, 75, 75));
-            qrBorder.Opacity = 0.18;
-            help.Text = "请关闭窗口后重新生成二维码。";
-        };
-        timer.Tick += async delegate(object s, EventArgs e)
-        {
-            // The tick handler is async and the timer keeps firing every second, so checking stops
-            // a new poll from starting while one is still pending. finished stops polling once an
-            // outcome is shown. An empty token pauses polling without ending it.
-            if (checking || finished || string.IsNullOrEmpty(token)) return;
-            // Rounds the time left up to whole seconds: 1500 ms left gives (1500 + 999) / 1000 =
-            // 2, and 1 ms gives 1. Only a deadline already reached or passed gives 0 and marks the
-            // code expired.
-            long remaining = Math.Max(0L, (expiresAt - UnixMilliseconds() + 999L) / 1000L);
-            if (remaining <= 0)
-            {
-                showExpired();
-                return;
-            }
-            status.Text = "●  等待手机连接 · 二维码剩余 " + remaining + " 秒";
-            checking = true;
-            try
-            {
-                // The status call runs off the UI thread. Only "connected" and "expired" end the
-                // wait; any other value keeps waiting. An exception is swallowed, so the next tick
-                // simply polls again.
-                string state = await Task.Run(() => MobileDeviceConnectionStatus(generatedDeviceId));
-                if (state == "connected") showConnected();
-                else if (state == "expired") showExpired();
-            }
-            catch { }
-            finally { checking = false; }
-        };
-        // Closing the dialog early stops polling. Otherwise the timer would keep querying after
-        // the window is gone.
-        window.Closed += delegate(object s, EventArgs e) { timer.Stop(); };
-        timer.Start();
-        window.ShowDialog();
-    }
-
-    #endregion
-
     #region 防火墙与系统组件
     private async void DisconnectAsync(bool notice)
     {
@@ -160,7 +38,7 @@ public sealed partial class AtlasWindow : Window
             tunnelState = TunnelState.Disconnecting;
             recovering = false;
             preserveLeakProtectionDuringRecovery = false;
-            bool restored = await System.Threading.Tasks.Task.Run<bool>(() => EnsureRecoveryEnvironment());
+            bool restored = await System.Threading.Tasks.Task.Run<bool>(() => DisarmLeakProtectionStep());
             // A failed restore is only treated as fatal while the leak-protection marker file
             // exists. The state then stays Faulted and cleanup is skipped. The finally block still
             // releases the gate on this return.
@@ -203,7 +81,7 @@ public sealed partial class AtlasWindow : Window
                 connecting = false;
                 recovering = false;
                 connected = false;
-                await System.Threading.Tasks.Task.Run(new Action(RepairNetworkResidue));
+                await System.Threading.Tasks.Task.Run(new Action(RepairNetworkStack));
                 tunnelState = TunnelState.Disconnected;
                 ResetDisconnectedSafe();
                 ShowOwnedMessage("网络恢复完成。\n\n凌境残留组件已停止，DNS 与网络缓存已刷新。现在可以使用普通网络或重新连接。", "恢复网络", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -310,7 +188,7 @@ public sealed partial class AtlasWindow : Window
                 componentHealthFailures = 0;
                 localNetworkFailures = 0;
                 localNetworkLost = false;
-                ScheduleLeakProtectionAfterConnectSafe();
+                ArmLeakProtectionWhenRouted();
                 live.Text = "游戏通道已建立";
             }
             else

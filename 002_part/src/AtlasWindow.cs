@@ -143,7 +143,7 @@ public sealed partial class AtlasWindow : Window
             LoadConnectionDiagnostics();
             // Auto-login is tried only when a saved session file exists. It is started without
             // awaiting, so the Loaded handler returns at once.
-            if (File.Exists(SessionFile)) TryAutoLoginAsync();
+            if (File.Exists(SessionFile)) Restore();
         };
     }
     private void TrySetWindowIcon()
@@ -216,7 +216,7 @@ public sealed partial class AtlasWindow : Window
             catch (Exception ex) { ShowUpdateUnavailable(ex.Message,true,true,false); }
             finally { RestoreUpdateButton(button); ExitUpdateOperation(); }
         };
-        N<Button>("LoginNetworkRepairButton").Click += delegate(object s,RoutedEventArgs e){RunNetworkRepairAsync((Button)s);};
+        N<Button>("LoginNetworkRepairButton").Click += delegate(object s,RoutedEventArgs e){RestoreNetwork((Button)s);};
         N<Button>("SidebarCheckUpdateButton").Click += async delegate (object s, RoutedEventArgs e) {
             Button button = (Button)s;
             if (!await EnterUpdateAsync(button)) return;
@@ -230,8 +230,8 @@ public sealed partial class AtlasWindow : Window
             ExitUpdateOperation();
         };
         N<Button>("LogoutButton").Click += delegate {Logout();};
-        connect.Click += delegate { if (connecting) { CancelConnectSafe(); return; } ConnectSafe(); };
-        disconnect.Click += delegate { DisconnectSafe(true); };
+        connect.Click += delegate { if (connecting) { CancelConnectSafe(); return; } ConnectAsync(); };
+        disconnect.Click += delegate { DisconnectAsync(true); };
         SetupLeakProtectionChoice();
         // Only presses in the top 48 pixels start a window drag. This stands in for the title bar
         // that WindowStyle.None removes.

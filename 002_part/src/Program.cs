@@ -229,7 +229,7 @@ public sealed partial class AtlasWindow : Window {
  private async void OnLoaded(object s,RoutedEventArgs e){
   // A failed startup cleanup does not block restore or the update check.
   try{await initialCleanup;}catch{}
-  await TryRestoreAsync();
+  await Restore();
   await Task.Run(delegate{CheckForUpdateSafe(false);});
  }
  private async void CheckUpdateButtonClick(object s,RoutedEventArgs e){
@@ -241,12 +241,12 @@ public sealed partial class AtlasWindow : Window {
   try{ await Task.Run(delegate{ CheckForUpdateSafe(true); }); }finally{ b.IsEnabled=true;b.Content="检查更新"; }
  }
  private bool CheckPhysicalNetwork(){ return PhysicalNetworkAvailableSafe();}
- private bool CheckTunnelComponent(){ return TunnelComponentAliveSafe();}
+ private bool CheckTunnelComponent(){ return AnySingBoxAlive();}
  private string DetectExpectedPublicIp(){ return DetectPublicIpForExpected(publicIp); }
  private void CleanupTunnelStep(){ CleanupTunnelSafe(); }
  private void CleanupTunnelRetry(){ CleanupTunnelSafe(); }
  private string RunConnectWorkflow(){ return ConnectWorkflowSafe(ConnectionCandidates()); }
- private void RepairNetworkStack(){ VerifyCleanupForMaintenanceSafe(); RunRepairToolSafe(Path.Combine(Environment.SystemDirectory,"ipconfig.exe"),"/flushdns"); RunRepairToolSafe(Path.Combine(Environment.SystemDirectory,"netsh.exe"),"interface ip delete destinationcache"); }
+ private void RepairNetworkStack(){ VerifyCleanupForMaintenanceSafe(); Reliability.RunBounded(Path.Combine(Environment.SystemDirectory,"ipconfig.exe"),"/flushdns",15000); Reliability.RunBounded(Path.Combine(Environment.SystemDirectory,"netsh.exe"),"interface ip delete destinationcache",15000); }
  private static bool IsRemoteDesktopClient(object x){ return string.Equals(Convert.ToString(x),"mstsc.exe",StringComparison.OrdinalIgnoreCase); }
  private static bool IsRemoteDesktopApp(object x){ return string.Equals(Convert.ToString(x),"msrdc.exe",StringComparison.OrdinalIgnoreCase); }
  private bool DisarmLeakProtectionStep(){ return DisarmLeakProtectionSafe(); }
