@@ -32,6 +32,15 @@ internal static class Reliability {
 	/// </summary>
 	internal static bool ShouldPrompt(string latest,string deferred,DateTime now,DateTime until,bool manual,bool force) { return manual||force||latest!=deferred||now>=until; }
 	/// <summary>
+	/// Compares versions with missing parts read as 0, so an installer's "3.7.0.0" equals an
+	/// advertised "3.7.0".
+	/// </summary>
+	internal static int CompareVersion(string a,string b) { Version x=Version.Parse(a),y=Version.Parse(b); return new Version(x.Major,x.Minor,Math.Max(0,x.Build),Math.Max(0,x.Revision)).CompareTo(new Version(y.Major,y.Minor,Math.Max(0,y.Build),Math.Max(0,y.Revision))); }
+	/// <summary>
+	/// Lowercase hex SHA-256 of the file, the form update metadata advertises.
+	/// </summary>
+	internal static string Sha256File(string path) { using(SHA256 hash=SHA256.Create()) using(FileStream stream=File.OpenRead(path)) return BitConverter.ToString(hash.ComputeHash(stream)).Replace("-","").ToLowerInvariant(); }
+	/// <summary>
 	/// Only server errors and request timeout count as retryable; other 4xx codes do not.
 	/// </summary>
 	internal static bool RetryHttp(int status) { return status>=500||status==408; }

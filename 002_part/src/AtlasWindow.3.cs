@@ -44,6 +44,82 @@ public sealed partial class AtlasWindow : Window {
       }
     }
   }
+  private void BuildDetailPanel(){
+    // The detail pages cover the dashboard's main area; the sidebar stays usable beside them.
+    detailTitle=new TextBlock{FontSize=24,FontWeight=FontWeights.Bold,Foreground=new SolidColorBrush(Color.FromRgb(19,38,75))};
+    detailSubtitle=new TextBlock{Margin=new Thickness(0,6,0,18),Foreground=new SolidColorBrush(Color.FromRgb(101,121,158))};
+    detailCards=new StackPanel();
+    Button back=SettingButton("返回加速",false);back.Width=110;back.VerticalAlignment=VerticalAlignment.Top;back.Click+=delegate{HideDetail();};
+    Grid header=new Grid();header.ColumnDefinitions.Add(new ColumnDefinition());header.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+    StackPanel titles=new StackPanel();titles.Children.Add(detailTitle);titles.Children.Add(detailSubtitle);header.Children.Add(titles);Grid.SetColumn(back,1);header.Children.Add(back);
+    Grid layout=new Grid{Margin=new Thickness(28,24,28,12)};layout.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});layout.RowDefinitions.Add(new RowDefinition());
+    ScrollViewer scroll=new ScrollViewer{Content=detailCards,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};Grid.SetRow(scroll,1);
+    layout.Children.Add(header);layout.Children.Add(scroll);
+    detailPanel=new Border{Background=new SolidColorBrush(Color.FromRgb(245,248,253)),Child=layout,Visibility=Visibility.Collapsed};
+    N<Grid>("DashboardContent").Children.Add(detailPanel);
+  }
+  private void OpenDetail(string title,string subtitle){detailTitle.Text=title;detailSubtitle.Text=subtitle;detailCards.Children.Clear();detailPanel.Visibility=Visibility.Visible;}
+  private void HideDetail(){detailPanel.Visibility=Visibility.Collapsed;}
+  private Border Card(string title,string value,string text){
+    StackPanel panel=new StackPanel();
+    panel.Children.Add(new TextBlock{Text=title,FontSize=15,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(Color.FromRgb(23,35,62))});
+    panel.Children.Add(new TextBlock{Text=value,Margin=new Thickness(0,8,0,6),FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(Color.FromRgb(47,108,226))});
+    panel.Children.Add(new TextBlock{Text=text,TextWrapping=TextWrapping.Wrap,Foreground=new SolidColorBrush(Color.FromRgb(104,122,155))});
+    return SettingsPanel(panel);
+  }
+  private Border SettingsPanel(UIElement content){return new Border{Child=content,Padding=new Thickness(22,18,22,18),Margin=new Thickness(0,0,0,14),Background=Brushes.White,BorderBrush=new SolidColorBrush(Color.FromRgb(218,228,244)),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(14)};}
+  /// <summary>
+  /// The primary button is filled blue; the others are light, like the quantity buttons of the
+  /// purchase dialogs.
+  /// </summary>
+  private Button SettingButton(string text,bool primary){return new Button{Content=text,Height=38,Margin=new Thickness(0,0,10,0),BorderThickness=new Thickness(0),FontWeight=FontWeights.SemiBold,Background=new SolidColorBrush(primary?Color.FromRgb(47,108,226):Color.FromRgb(238,243,252)),Foreground=primary?Brushes.White:new SolidColorBrush(Color.FromRgb(55,82,125))};}
+  private void ShowClientNotice(string title,string message,bool warning){ShowOwnedMessage(message,title,MessageBoxButton.OK,warning?MessageBoxImage.Warning:MessageBoxImage.Information);}
+  /// <summary>
+  /// Shows the dashboard for the signed-in account and lists its lines. A chosen line stays chosen
+  /// while the account still has it; while a tunnel is up the chosen line is never dropped.
+  /// </summary>
+  private void ShowAccount(){
+    Func<string,string> text=key=>account.ContainsKey(key)?Convert.ToString(account[key]):"";
+    ArrayList values=List(account.ContainsKey("lines")?account["lines"]:null);
+    login.Visibility=Visibility.Collapsed;dashboard.Visibility=Visibility.Visible;
+    accountName.Text=text("username").Length>0?text("username"):user.Text;
+    plan.Text=(text("plan").Length>0?text("plan"):"专属 IP")+" · "+values.Count+" 条线路";
+    quota.Text=text("trafficLimit").Length>0?"本月流量 "+Format(Long(text("trafficUsed")))+" / "+Format(Long(text("trafficLimit"))):"";
+    device.Text="本机："+Environment.MachineName;
+    tunnelInfo.Text="TCP/TLS 专属通道 · 严格路由 · DNS 防泄露";
+    string dir=System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);bool kept=false;
+    lines.Children.Clear();
+    foreach(object value in values){
+      var line=Dict(value);string id=Convert.ToString(line.ContainsKey("id")?line["id"]:""),ip=Convert.ToString(line.ContainsKey("publicIp")?line["publicIp"]:""),name=Convert.ToString(line.ContainsKey("name")?line["name"]:"");if(name.Length==0)name=ip;
+      StackPanel content=new StackPanel{Orientation=Orientation.Horizontal};string logo=System.IO.Path.Combine(dir,GameAssetCatalog.Resolve(name));
+      try{if(File.Exists(logo))content.Children.Add(new Image{Source=new BitmapImage(new Uri(logo,UriKind.Absolute)),Width=36,Height=36,Margin=new Thickness(0,0,12,0)});}catch{}
+      content.Children.Add(new TextBlock{Text=name+" · "+ip+"\n到期："+Date(Long(line.ContainsKey("expiresAt")?line["expiresAt"]:0)),VerticalAlignment=VerticalAlignment.Center});
+      Button item=new Button{Content=content,HorizontalContentAlignment=HorizontalAlignment.Left,Padding=new Thickness(12,8,12,8),Margin=new Thickness(0,0,0,8),Background=Brushes.White,BorderThickness=new Thickness(2),BorderBrush=new SolidColorBrush(Color.FromRgb(218,228,244))};
+      Action choose=delegate{lineId=id;publicIp=ip;selectedGameName=name;selected.Text="已选择："+name+" · "+ip;foreach(Button other in lines.Children.OfType<Button>())other.BorderBrush=new SolidColorBrush(Color.FromRgb(218,228,244));item.BorderBrush=new SolidColorBrush(Color.FromRgb(47,108,226));};
+      item.Click+=delegate{choose();};lines.Children.Add(item);
+      if(id==lineId&&ip==publicIp&&id.Length>0){choose();kept=true;}
+    }
+    if(!kept&&tunnelState==TunnelState.Disconnected){lineId="";publicIp="";selectedGameName="";selected.Text=values.Count==0?"暂无专属 IP，请联系管理员分配":"请选择游戏区服";}
+    if(refreshClock!=null)refreshClock.Start();
+  }
+  /// <summary>
+  /// The chosen line as (lineId, publicIp); empty when none is chosen. The client never picks or
+  /// switches a line by itself.
+  /// </summary>
+  private List<KeyValuePair<string,string>> ConnectionCandidates(){var result=new List<KeyValuePair<string,string>>();if(!string.IsNullOrEmpty(lineId)&&!string.IsNullOrEmpty(publicIp))result.Add(new KeyValuePair<string,string>(lineId,publicIp));return result;}
+  private Border LineDetailCard(Dictionary<string,object> line){
+    Func<string,string> text=key=>line.ContainsKey(key)?Convert.ToString(line[key]):"";
+    string ip=text("publicIp");long expires=Long(text("expiresAt"));
+    StackPanel panel=new StackPanel();
+    panel.Children.Add(new TextBlock{Text=(text("name").Length>0?text("name")+" · ":"")+ip,FontSize=17,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(Color.FromRgb(23,35,62))});
+    panel.Children.Add(new TextBlock{Text="服务状态："+(expires>UnixMilliseconds()?"服务中":"待同步或已到期")+"\n授权端口："+(text("ports").Length>0?text("ports"):"—")+"\n本月流量："+Format(Long(text("trafficUsed")))+" / "+(text("trafficLimit").Length>0?Format(Long(text("trafficLimit"))):"—")+"\n到期时间："+Date(expires),Margin=new Thickness(0,10,0,14),LineHeight=22,Foreground=new SolidColorBrush(Color.FromRgb(66,85,119))});
+    StackPanel actions=new StackPanel{Orientation=Orientation.Horizontal};
+    Button renew=SettingButton("续费",true);renew.Width=90;renew.Click+=delegate{ShowServicePrice("renew",ip,expires);};
+    Button ports=SettingButton("增加端口",false);ports.Width=110;ports.Click+=delegate{ShowServicePrice("ports",ip,expires);};
+    Button traffic=SettingButton("增加流量",false);traffic.Width=110;traffic.Click+=delegate{ShowServicePrice("traffic",ip,expires);};
+    actions.Children.Add(renew);actions.Children.Add(ports);actions.Children.Add(traffic);panel.Children.Add(actions);
+    return SettingsPanel(panel);
+  }
   private BitmapImage DataUrlImage(string value){
     // Expects a data URL and decodes only the part after the first comma as Base64; a null, empty
     // or comma-less value throws, and text that is not Base64 makes FromBase64String throw.

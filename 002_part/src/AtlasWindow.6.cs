@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 public sealed partial class AtlasWindow : Window {
     /// <summary>
@@ -221,6 +222,94 @@ public sealed partial class AtlasWindow : Window {
             button.IsEnabled = true;
             button.Content = "生成专属二维码";
         }
+    }
+
+    private void ShowDevices() {
+        OpenDetail("设备管理", "查看已登录本账号的设备，修改备注或释放设备名额");
+        System.Collections.ArrayList values = List(account.ContainsKey("devices") ? account["devices"] : null);
+        if (values.Count == 0) {
+            detailCards.Children.Add(Card("暂无设备", "尚未记录", "登录过本账号的设备会显示在这里。"));
+            return;
+        }
+        foreach (object value in values) {
+            Dictionary<string, object> item = Dict(value);
+            string id = Convert.ToString(item["id"]);
+            string name = item.ContainsKey("name") ? Convert.ToString(item["name"]) : id;
+            StackPanel panel = new StackPanel();
+            panel.Children.Add(new TextBlock { Text = name, FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(23, 35, 62)) });
+            panel.Children.Add(new TextBlock { Text = "最近使用：" + Date(item.ContainsKey("lastSeenAt") ? Long(item["lastSeenAt"]) : 0), Margin = new Thickness(0, 6, 0, 12), Foreground = new SolidColorBrush(Color.FromRgb(104, 122, 155)) });
+            TextBox note = new TextBox { Text = name, Height = 34, MaxLength = 40, Padding = new Thickness(8, 6, 8, 0), Margin = new Thickness(0, 0, 0, 12) };
+            panel.Children.Add(note);
+            StackPanel actions = new StackPanel { Orientation = Orientation.Horizontal };
+            Button rename = SettingButton("保存备注", true);
+            rename.Width = 110;
+            rename.Click += delegate { RenameDevice(id, note.Text, rename); };
+            Button unbind = SettingButton("解绑并释放名额", false);
+            unbind.Width = 140;
+            unbind.Click += delegate { UnbindDevice(id, name, unbind); };
+            actions.Children.Add(rename);
+            actions.Children.Add(unbind);
+            panel.Children.Add(actions);
+            detailCards.Children.Add(SettingsPanel(panel));
+        }
+    }
+
+    /// <summary>
+    /// The first card is a Grid without a Button of its own, and its texts are the ones
+    /// OptimizeMobilePanelUi rewrites; once it has loaded, that pass adds the reset button to it.
+    /// </summary>
+    private void ShowMobileAcceleration() {
+        OpenDetail("手游加速", "为手机生成专属 IP 的扫码配置");
+        List<MobileLineChoice> choices = new List<MobileLineChoice>();
+        foreach (object value in List(account.ContainsKey("lines") ? account["lines"] : null)) {
+            Dictionary<string, object> line = Dict(value);
+            string ip = Convert.ToString(line.ContainsKey("publicIp") ? line["publicIp"] : "");
+            if (string.IsNullOrWhiteSpace(ip)) {
+                continue;
+            }
+            choices.Add(new MobileLineChoice { Id = Convert.ToString(line["id"]), Label = (line.ContainsKey("name") ? Convert.ToString(line["name"]) + " · " : "") + ip });
+        }
+        StackPanel steps = new StackPanel { Margin = new Thickness(22, 18, 22, 64) };
+        steps.Children.Add(new TextBlock { Text = "选择专属 IP", FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(23, 35, 62)) });
+        ComboBox lineBox = new ComboBox { ItemsSource = choices, Height = 40, Margin = new Thickness(0, 10, 0, 14), SelectedIndex = choices.Count > 0 ? 0 : -1 };
+        steps.Children.Add(lineBox);
+        steps.Children.Add(new TextBlock { Text = "手机设备备注", FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(23, 35, 62)) });
+        TextBox deviceName = new TextBox { Height = 36, MaxLength = 40, Margin = new Thickness(0, 8, 0, 6) };
+        steps.Children.Add(deviceName);
+        steps.Children.Add(new TextBlock { Text = "手机扫码连接后，才会正式占用一个设备名额。", TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.FromRgb(104, 122, 155)) });
+        steps.Children.Add(new TextBlock { Text = "安装 Streisand", Margin = new Thickness(0, 14, 0, 6), FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(23, 35, 62)) });
+        steps.Children.Add(new TextBlock { Text = "手机端同样会占用一个授权端口，请按需为手机生成二维码。", TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.FromRgb(104, 122, 155)) });
+        Grid first = new Grid { Background = Brushes.White, Margin = new Thickness(0, 0, 0, 14) };
+        first.Children.Add(steps);
+        first.Loaded += OnMobilePanelLoaded;
+        detailCards.Children.Add(first);
+        StackPanel generatePanel = new StackPanel();
+        generatePanel.Children.Add(new TextBlock { Text = "二维码有效 3 分钟，请勿转发。", Margin = new Thickness(0, 0, 0, 12), Foreground = new SolidColorBrush(Color.FromRgb(196, 75, 75)) });
+        Button generate = SettingButton("生成专属二维码", true);
+        generate.Width = 160;
+        generate.HorizontalAlignment = HorizontalAlignment.Left;
+        generate.IsEnabled = choices.Count > 0;
+        generate.Click += delegate { GenerateMobileQr(lineBox.SelectedItem as MobileLineChoice, deviceName.Text, generate); };
+        generatePanel.Children.Add(generate);
+        detailCards.Children.Add(SettingsPanel(generatePanel));
+    }
+
+    /// <summary>
+    /// Numbers phones after the ones the account already has: 手机 1, 手机 2, …
+    /// </summary>
+    private string NextMobileDeviceName() {
+        int count = 0;
+        foreach (object value in List(account != null && account.ContainsKey("devices") ? account["devices"] : null)) {
+            Dictionary<string, object> item = Dict(value);
+            if (Convert.ToString(item.ContainsKey("name") ? item["name"] : "").StartsWith("手机", StringComparison.Ordinal)) {
+                count++;
+            }
+        }
+        return "手机 " + (count + 1);
+    }
+
+    private bool ShowResetMobileKeysConfirm() {
+        return ShowOwnedMessage("重置后，该专属 IP 下所有手机的密钥立即停用，已扫码的手机需要重新生成二维码。\n\n确定重置吗？", "重置手机密钥", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
     }
 
     /// <summary>

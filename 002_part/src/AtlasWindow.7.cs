@@ -1,7 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Diagnostics;
 using System.IO.Compression;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Net;
 using System.Net.Sockets;
 using System.Media;
@@ -100,6 +106,137 @@ public sealed partial class AtlasWindow : Window
             button.Content = originalContent;
             button.IsEnabled = true;
         }
+    }
+
+    private const string LeakProtectionRuleName = "ZenbeTra IPv4 Leak Protection";
+
+    private bool LeakProtectionEnabled()
+    {
+        return leakProtectionEnabled;
+    }
+
+    private void SetupLeakProtectionChoice()
+    {
+        // The choice is kept per Windows user; a missing or unreadable file means off.
+        try { leakProtectionEnabled = File.Exists(LeakProtectionChoiceFile) && File.ReadAllText(LeakProtectionChoiceFile).Trim() == "on"; } catch { leakProtectionEnabled = false; }
+        SetLeakProtectionVisual(leakProtectionEnabled ? "已开启" : "未开启");
+        if (ipv4LeakProtection == null) return;
+        // loadingLeakProtection keeps the programmatic IsChecked changes below from being taken as
+        // the user's choice.
+        loadingLeakProtection = true;
+        ipv4LeakProtection.IsChecked = leakProtectionEnabled;
+        loadingLeakProtection = false;
+        RoutedEventHandler changed = delegate
+        {
+            if (loadingLeakProtection) return;
+            bool enable = ipv4LeakProtection.IsChecked == true;
+            // The first time it is turned on, the user is told that the local IP is blocked when
+            // the tunnel drops; declining leaves it off.
+            if (enable && !File.Exists(LeakProtectionNoticeFile))
+            {
+                if (ShowOwnedMessage("开启后，专属通道意外中断时将阻断本机 IPv4 出口，避免游戏流量绕过所选线路；客户端会自动重连，也可点击“恢复本机 IP”立即恢复普通网络。\n\n确定开启吗？", "IPv4 防泄露保护", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                {
+                    loadingLeakProtection = true;
+                    ipv4LeakProtection.IsChecked = false;
+                    loadingLeakProtection = false;
+                    return;
+                }
+                try { Directory.CreateDirectory(AppDir); File.WriteAllText(LeakProtectionNoticeFile, DateTime.UtcNow.ToString("O")); } catch { }
+            }
+            leakProtectionEnabled = enable;
+            try { Directory.CreateDirectory(AppDir); File.WriteAllText(LeakProtectionChoiceFile, enable ? "on" : "off"); } catch { }
+            SetLeakProtectionVisual(enable ? "已开启" : "未开启");
+        };
+        ipv4LeakProtection.Checked += changed;
+        ipv4LeakProtection.Unchecked += changed;
+    }
+
+    private void SetLeakProtectionVisual(string state)
+    {
+        if (leakProtectionAlert == null) return;
+        TextBlock text = leakProtectionAlert.Child as TextBlock;
+        if (text != null) text.Text = "IPv4 防泄露保护：" + state;
+        bool blocked = state == "已阻断";
+        leakProtectionAlert.Background = new SolidColorBrush(blocked ? Color.FromRgb(253, 236, 236) : Color.FromRgb(236, 243, 253));
+        if (text != null) text.Foreground = new SolidColorBrush(blocked ? Color.FromRgb(196, 75, 75) : Color.FromRgb(47, 108, 226));
+        leakProtectionAlert.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>
+    /// One outbound block rule for every IPv4 address except the payload's servers and the control
+    /// addresses, limited to local addresses other than the tunnel's own, so only traffic that
+    /// bypasses the tunnel is blocked. The ready marker is written only after the rule is in place.
+    /// </summary>
+    private void ArmLeakProtectionSafe(string payload)
+    {
+        var allowed = new List<string>(ControlDirectory.Addresses);
+        foreach (object item in List(Dict(json.DeserializeObject(payload))["outbounds"]))
+        {
+            var outbound = Dict(item);
+            if (outbound.ContainsKey("server")) allowed.Add(Convert.ToString(outbound["server"]));
+        }
+        string netsh = System.IO.Path.Combine(Environment.SystemDirectory, "netsh.exe");
+        // Delete and add run in one elevated shell, so arming asks for elevation once and never
+        // leaves two copies of the rule.
+        ElevatedSafe(System.IO.Path.Combine(Environment.SystemDirectory, "cmd.exe"), "/c \"\"" + netsh + "\" advfirewall firewall delete rule name=\"" + LeakProtectionRuleName + "\" >nul & \"" + netsh + "\" advfirewall firewall add rule name=\"" + LeakProtectionRuleName + "\" dir=out action=block enable=yes profile=any remoteip=" + Ipv4Ranges.Complement(allowed) + " localip=" + Ipv4Ranges.Complement(startupAdapterAddresses) + "\"", 15000);
+        if (!LeakProtectionRuleExists()) throw new Exception("网络保护规则未能生效");
+        Directory.CreateDirectory(CommonDataDir);
+        File.WriteAllText(System.IO.Path.Combine(CommonDataDir, "leak-protection.ready"), DateTime.UtcNow.ToString("O"));
+    }
+
+    /// <summary>
+    /// True once no rule is left. Elevation is asked for only when a rule exists, so the check at
+    /// every start stays silent.
+    /// </summary>
+    private bool DisarmLeakProtectionSafe()
+    {
+        try { if (LeakProtectionRuleExists()) ElevatedSafe(System.IO.Path.Combine(Environment.SystemDirectory, "netsh.exe"), "advfirewall firewall delete rule name=\"" + LeakProtectionRuleName + "\"", 15000); } catch { }
+        if (LeakProtectionRuleExists()) return false;
+        try { File.Delete(System.IO.Path.Combine(CommonDataDir, "leak-protection.ready")); } catch { }
+        return true;
+    }
+
+    /// <summary>
+    /// Last resort after a failed disarm: one more elevated delete with a longer wait. The marker
+    /// stays while a rule stays, so the window keeps offering to restore the local IP.
+    /// </summary>
+    private void EmergencyRemoveLeakProtectionRulesSafe()
+    {
+        try { ElevatedSafe(System.IO.Path.Combine(Environment.SystemDirectory, "netsh.exe"), "advfirewall firewall delete rule name=\"" + LeakProtectionRuleName + "\"", 30000); } catch { }
+        try { if (!LeakProtectionRuleExists()) File.Delete(System.IO.Path.Combine(CommonDataDir, "leak-protection.ready")); } catch { }
+    }
+
+    private bool LeakProtectionRuleExists()
+    {
+        // netsh exits non-zero when no rule has the name, which Run raises as an exception.
+        try { Run(System.IO.Path.Combine(Environment.SystemDirectory, "netsh.exe"), "advfirewall firewall show rule name=\"" + LeakProtectionRuleName + "\"", null); return true; }
+        catch { return false; }
+    }
+
+    private void RefreshSystemNetwork()
+    {
+        // Runs on the UI thread once the rule is armed: stale resolver answers from before the
+        // rule are dropped and the window shows the protected state.
+        try { DnsFlushResolverCache(); } catch { }
+        if (!connected || tunnelState != TunnelState.Connected) return;
+        SetLeakProtectionVisual("保护中");
+        down.Text = "已防护";
+    }
+
+    private void ShowProtectionFaultNoticeNonBlocking()
+    {
+        // Non-modal, so the recovery loop keeps running while the notice is open; a second fault
+        // brings the open notice forward instead of stacking another.
+        if (protectionNoticeWindow != null) { protectionNoticeWindow.Activate(); return; }
+        StackPanel panel = new StackPanel { Margin = new Thickness(28) };
+        panel.Children.Add(new TextBlock { Text = "专属通道已中断，本机 IP 已阻断", FontSize = 18, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(196, 75, 75)) });
+        panel.Children.Add(new TextBlock { Text = "IPv4 防泄露保护正在阻止流量绕过所选线路，客户端会每隔几秒自动重连。需要立即使用普通网络时，请点击“恢复本机 IP”。", Margin = new Thickness(0, 12, 0, 18), TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.FromRgb(66, 85, 119)) });
+        Button close = SettingButton("知道了", true);
+        panel.Children.Add(close);
+        protectionNoticeWindow = new Window { Title = "IPv4 防泄露保护", Width = 440, Height = 260, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, ShowInTaskbar = false, Content = panel };
+        close.Click += delegate { protectionNoticeWindow.Close(); };
+        protectionNoticeWindow.Closed += delegate { protectionNoticeWindow = null; };
+        protectionNoticeWindow.Show();
     }
     #endregion
 
@@ -207,6 +344,152 @@ public sealed partial class AtlasWindow : Window
         finally { lifecycleGate.Release(); }
     }
 
+
+    /// <summary>
+    /// Runs on a worker thread. Asks the control service for the chosen line's signed config, checks
+    /// it, writes the runtime file and its encrypted cache, starts the core and returns the verified
+    /// exit IP. When every control entry is unavailable, the cached config of the same line is used.
+    /// connectionStage names the step a failure is reported under.
+    /// </summary>
+    private string ConnectWorkflowSafe(List<KeyValuePair<string, string>> candidates)
+    {
+        connectionFlowId = Guid.NewGuid().ToString("N");
+        Exception last = new Exception("请先选择一个游戏区服。");
+        foreach (KeyValuePair<string, string> candidate in candidates)
+        {
+            string chosenLine = candidate.Key, expectedIp = candidate.Value;
+            Stopwatch watch = Stopwatch.StartNew();
+            configResponseReceived = false;
+            try
+            {
+                CheckCancelled();
+                CleanupBackgroundResidue(false);
+                connectionStage = "request_config";
+                Dictionary<string, object> response;
+                try
+                {
+                    response = Post(transportMode == "quic" ? "/api/client/connect-config-quic" : "/api/client/connect-config", new Dictionary<string, object> { { "lineId", chosenLine }, { "deviceId", Fingerprint() }, { "clientVersion", AppVersion } }, token, 15000);
+                }
+                catch (Exception ex)
+                {
+                    // Only an unavailable backend falls back to the local config; a rejection such
+                    // as an expired line or session reaches the user as it is.
+                    if (!EntryPolicy.Unavailable(ex)) throw;
+                    return ConnectCachedDynamicSafe(chosenLine, expectedIp);
+                }
+                configResponseReceived = true;
+                CheckCancelled();
+                connectionStage = "policy_verify";
+                string payload = DynamicPolicyModule.OpenEnvelope(response);
+                connectionStage = "policy_validate";
+                ValidateSignedDynamicConfigPayload(payload, expectedIp);
+                connectionStage = "config_write";
+                payload = ControlDirectory.AddDirectRoutes(payload);
+                string singBox = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "sing-box.exe");
+                if (!File.Exists(singBox)) throw new Exception("连接组件缺失，请运行完整安装包进行覆盖修复");
+                string cfg = System.IO.Path.Combine(AppDir, "sing-box-dynamic.json");
+                DynamicPolicyModule.WriteRuntimeAtomic(cfg, payload);
+                connectionStage = "config_cache";
+                DynamicPolicyModule.SaveEncrypted(System.IO.Path.Combine(AppDir, "sing-box-dynamic.cache"), payload);
+                SaveDynamicRecoveryMarkerSafe(chosenLine, expectedIp);
+                CleanupTunnelSafe();
+                pendingProtectionPayload = payload;
+                Dispatcher.BeginInvoke((Action)(() => live.Text = "正在建立专属通道"));
+                LaunchAcceleratorSafe(singBox, cfg);
+                accelerated = true;
+                CheckCancelled();
+                DnsFlushResolverCache();
+                return VerifiedConnectionSafe(expectedIp);
+            }
+            catch (Exception ex)
+            {
+                // Protection is disarmed (unless a protected recovery keeps it) and the core stopped on
+                // every failure; the original exception goes on so the caller can classify it.
+                bool cancelled = ex is OperationCanceledException;
+                if (!cancelled) ErrorReporting.CaptureException(ex, connectionStage, watch.ElapsedMilliseconds, 1, AnySingBoxAlive(), ManagedTunnelAdapterAliveSafe(), DiagnosticFault.NodeSlot(chosenLine));
+                WriteConnectionDiagnosticSafe(chosenLine, watch.ElapsedMilliseconds, "event=connect_failed stage=" + connectionStage + " configReceived=" + configResponseReceived + " reason=" + (cancelled ? "canceled" : DiagnosticFault.Read(ex).Reason));
+                DisarmAfterConnectFailureSafe();
+                CleanupTunnelSafe();
+                if (cancelled) throw;
+                last = ex;
+            }
+        }
+        throw last;
+    }
+
+    private void CancelConnectSafe()
+    {
+        // The running attempt sees the flag at its next CheckCancelled and unwinds through its own
+        // cleanup; the button stays off until that attempt has finished.
+        if (!connecting) return;
+        cancelRequested = true;
+        connect.IsEnabled = false;
+        live.Text = "正在停止连接";
+    }
+
+    /// <summary>
+    /// Names of other VPN or proxy tunnels that are up, one a line; empty when there are none. This
+    /// client's own adapters (ZenbeTra-) and Windows' built-in IPv6 transition tunnels don't count.
+    /// </summary>
+    private string ForeignTunnelAdapters()
+    {
+        var found = new List<string>();
+        try
+        {
+            foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if (adapter.OperationalStatus != OperationalStatus.Up || adapter.Name.StartsWith("ZenbeTra-", StringComparison.OrdinalIgnoreCase)) continue;
+                if (adapter.NetworkInterfaceType == NetworkInterfaceType.Ppp || Regex.IsMatch(adapter.Description, @"(?i)tap-windows|wireguard|wintun|openvpn|\btun\b")) found.Add(adapter.Name + "（" + adapter.Description + "）");
+            }
+        }
+        catch { }
+        return string.Join("\n", found);
+    }
+
+    private void DisarmAfterConnectFailureSafe()
+    {
+        // A protected recovery keeps the rule, so the local IP stays blocked between attempts.
+        if (preserveLeakProtectionDuringRecovery) return;
+        if (!DisarmLeakProtectionSafe()) EmergencyRemoveLeakProtectionRulesSafe();
+    }
+
+    private bool TunnelComponentsAvailable()
+    {
+        return accelerated && AnySingBoxAlive() && ManagedTunnelAdapterAliveSafe();
+    }
+
+    /// <summary>
+    /// A health result counts only while the tunnel it probed is still the current, connected one.
+    /// </summary>
+    private bool HealthCheckCurrent(int generation)
+    {
+        return generation == protectionGeneration && !shuttingDown && !cancelRequested && connected && tunnelState == TunnelState.Connected;
+    }
+
+    private void SetupHealthMonitor()
+    {
+        healthClock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+        healthClock.Tick += Tick;
+        healthClock.Start();
+    }
+
+    /// <summary>
+    /// An ordinary (non-tunnel, non-loopback) adapter that is up and has an IPv4 gateway.
+    /// </summary>
+    private bool PhysicalNetworkAvailableSafe()
+    {
+        try
+        {
+            foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if (adapter.OperationalStatus != OperationalStatus.Up || adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback || adapter.NetworkInterfaceType == NetworkInterfaceType.Tunnel || adapter.Name.StartsWith("ZenbeTra-", StringComparison.OrdinalIgnoreCase)) continue;
+                foreach (GatewayIPAddressInformation gateway in adapter.GetIPProperties().GatewayAddresses)
+                    if (gateway.Address.AddressFamily == AddressFamily.InterNetwork && !gateway.Address.Equals(IPAddress.Any)) return true;
+            }
+        }
+        catch { }
+        return false;
+    }
     #endregion
     #region 状态文件、账户缓存与后台清理
 
@@ -244,6 +527,98 @@ public sealed partial class AtlasWindow : Window
         }
         catch { }
         finally { refreshBusy = false; }
+    }
+
+    private string AccountSignature(Dictionary<string, object> value)
+    {
+        return value == null ? "" : json.Serialize(value);
+    }
+
+    private Dictionary<string, object> FetchAccount()
+    {
+        return Dict(GetJson("/api/client/account", token)["account"]);
+    }
+
+    /// <summary>
+    /// Stops the tunnel when asked, and clears a cleanup request once no core is left: no watchdog
+    /// ships with this client to consume it, and a pending request blocks every later start.
+    /// </summary>
+    private void CleanupBackgroundResidue(bool stopTunnel)
+    {
+        if (stopTunnel) CleanupTunnelSafe();
+        try { if (!AnySingBoxAlive()) File.Delete(System.IO.Path.Combine(CommonDataDir, "cleanup.request")); } catch { }
+    }
+
+    private void StartUsageMeter()
+    {
+        long total = TunnelAdapterBytes();
+        lock (usageGate) { usageSession = Guid.NewGuid().ToString("N"); usageSequence = 0; usageLastBytes = total; usagePendingBytes = 0; }
+    }
+
+    private void SampleUsage()
+    {
+        long total = TunnelAdapterBytes();
+        lock (usageGate)
+        {
+            if (usageSession.Length == 0) return;
+            // A counter that went backwards means the adapter was recreated; counting restarts from
+            // its new value.
+            if (total >= usageLastBytes) usagePendingBytes += total - usageLastBytes;
+            usageLastBytes = total;
+        }
+    }
+
+    private long TunnelAdapterBytes()
+    {
+        try
+        {
+            foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if (!string.Equals(adapter.Name, startupAdapterName, StringComparison.OrdinalIgnoreCase)) continue;
+                IPInterfaceStatistics statistics = adapter.GetIPStatistics();
+                return statistics.BytesReceived + statistics.BytesSent;
+            }
+        }
+        catch { }
+        return 0;
+    }
+
+    private UsageReportBatch CaptureUsageBatch()
+    {
+        lock (usageGate)
+        {
+            if (usageSession.Length == 0 || usagePendingBytes <= 0) return null;
+            var batch = new UsageReportBatch(usageSession, token, ++usageSequence, usagePendingBytes);
+            usagePendingBytes = 0;
+            return batch;
+        }
+    }
+
+    private void ReportUsageSafe()
+    {
+        // The pump keeps a failed batch and backs off, so this may run on every tick.
+        try { usagePump.Run(CaptureUsageBatch, batch => Post("/api/client/usage", new Dictionary<string, object> { { "session", batch.Session }, { "sequence", batch.Sequence }, { "bytes", batch.Delta } }, batch.Auth, 5000)); } catch { }
+    }
+
+    private void LoadConnectionDiagnostics()
+    {
+        // The log is what users send with a connection problem; it keeps its last 500 lines.
+        try
+        {
+            if (!File.Exists(ConnectionDiagnosticsFile)) return;
+            string[] entries = File.ReadAllLines(ConnectionDiagnosticsFile, Encoding.UTF8);
+            if (entries.Length > 500) Reliability.AtomicWrite(ConnectionDiagnosticsFile, Encoding.UTF8.GetBytes(string.Join("\n", entries.Skip(entries.Length - 500)) + "\n"));
+        }
+        catch { }
+    }
+
+    private void WriteConnectionDiagnosticSafe(string line, long elapsedMs, string detail)
+    {
+        try
+        {
+            lock (usageGate) File.AppendAllText(ConnectionDiagnosticsFile, DateTime.UtcNow.ToString("O") + " version=" + AppVersion + " flow=" + connectionFlowId + " line=" + line + " stage=" + connectionStage + " elapsedMs=" + elapsedMs + " " + detail + "\n", Encoding.UTF8);
+        }
+        catch { }
     }
 
     #endregion

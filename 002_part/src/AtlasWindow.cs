@@ -275,4 +275,47 @@ public sealed partial class AtlasWindow : Window
         // break the URL.
         OpenPurchaseUrl("https://ip.bravifen.example/?type="+Uri.EscapeDataString(type)+"#purchase");
     }
+    private void OpenPurchaseUrl(string url)
+    {
+        // The default browser opens the page; when none can start, the address is shown instead.
+        try { Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true }); }
+        catch { ShowOwnedMessage("无法打开浏览器，请手动访问：\n" + url, "打开网页", MessageBoxButton.OK, MessageBoxImage.Information); }
+    }
+    private void SetupTray()
+    {
+        trayIcon = new Forms.NotifyIcon { Text = "星途游戏加速器", Visible = true };
+        try { trayIcon.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location); } catch { trayIcon.Icon = System.Drawing.SystemIcons.Application; }
+        Action open = delegate { Show(); ShowInTaskbar = true; if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal; Activate(); };
+        var menu = new Forms.ContextMenuStrip();
+        menu.Items.Add("打开", null, delegate { open(); });
+        menu.Items.Add("退出", null, delegate { Exit(); });
+        trayIcon.ContextMenuStrip = menu;
+        trayIcon.DoubleClick += delegate { open(); };
+    }
+    /// <summary>
+    /// CloseChoiceFile holds "exit" or "minimize" once the user has chosen in settings; without it
+    /// the user is asked each time. Minimizing hides the window to the tray and keeps the tunnel.
+    /// </summary>
+    private void HandleClose()
+    {
+        string choice = "";
+        try { if (File.Exists(CloseChoiceFile)) choice = File.ReadAllText(CloseChoiceFile).Trim(); } catch {}
+        if (choice == "exit") { Exit(); return; }
+        if (choice != "minimize")
+        {
+            MessageBoxResult answer = ShowOwnedMessage("要退出凌境游戏加速器吗？\n\n“是”：断开加速并恢复普通网络后退出。\n“否”：隐藏到系统托盘，加速保持运行。", "关闭窗口", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+            if (answer == MessageBoxResult.Yes) { Exit(); return; }
+            if (answer != MessageBoxResult.No) return;
+        }
+        Hide();
+        if (trayIcon != null) trayIcon.ShowBalloonTip(3000, "星途游戏加速器", "客户端仍在后台运行，可从系统托盘打开。", Forms.ToolTipIcon.Info);
+    }
+    private void ClosingHandler(object sender, System.ComponentModel.CancelEventArgs e)
+    {
+        // Only Exit and the update hand-off set allowExit; any other close (Alt+F4, taskbar) goes
+        // through the same choice as the close button.
+        if (allowExit) return;
+        e.Cancel = true;
+        HandleClose();
+    }
 }

@@ -16,6 +16,7 @@ using System.ServiceProcess;
 using System.Windows.Threading;
 using System.Security.Cryptography;
 using Microsoft.Win32;
+using static Reliability;
 public sealed partial class AtlasWindow : Window {
  private static readonly string AppVersion=RuntimeBuild.Version;
  /// <summary>
@@ -102,6 +103,81 @@ public sealed partial class AtlasWindow : Window {
    if(!handedOff && !string.IsNullOrEmpty(target)) try{File.Delete(target);}catch{}
    updateCheckBusy=false;Interlocked.Exchange(ref updateGate,0);
   }
+ }
+ /// <summary>
+ /// Automatic checks: the first about 20 s after start, once startup recovery is done, then every
+ /// 5 minutes; CheckForUpdateSafe itself spaces real requests at least 15 minutes apart.
+ /// </summary>
+ private void SetupUpdateMonitor(){
+  updateClock=new DispatcherTimer{Interval=TimeSpan.FromMinutes(5)};
+  updateClock.Tick+=async delegate{await CheckForUpdatesAsync(true,false,false,0);};
+  updateClock.Start();
+  CheckForUpdatesAsync(true,false,true,20000);
+ }
+ /// <summary>
+ /// An automatic check that is already running is waited out for up to 15 s; a click that still
+ /// finds the update path busy is told so and leaves the button as it was.
+ /// </summary>
+ private async Task<bool> EnterUpdateAsync(Button button){
+  if(shuttingDown)return false;
+  button.IsEnabled=false;button.Content="正在检查…";
+  for(int waited=0;Volatile.Read(ref updateGate)!=0&&waited<15000;waited+=200)await Task.Delay(200);
+  if(shuttingDown||updateCheckBusy){RestoreUpdateButton(button);if(!shuttingDown)ShowOwnedMessage("正在检查更新，请稍候。","软件更新",MessageBoxButton.OK,MessageBoxImage.None);return false;}
+  // Held for the whole operation, so connect and sign-in stay out until the button is restored.
+  updateCheckBusy=true;return true;
+ }
+ private void ExitUpdateOperation(){updateCheckBusy=false;}
+ private void RestoreUpdateButton(Button button){button.IsEnabled=true;button.Content="检查更新";}
+ private async Task CheckForUpdatesAsync(bool automatic,bool manual,bool afterStartup,int delayMs){
+  if(delayMs>0)await Task.Delay(delayMs);
+  if(afterStartup){try{if(initialCleanup!=null)await initialCleanup;}catch{}}
+  // An automatic check never runs inside a button's update operation or during shutdown.
+  if(automatic&&(shuttingDown||updateCheckBusy))return;
+  await Task.Run(delegate{CheckForUpdateSafe(manual);});
+ }
+ private void ShowUpdateUnavailable(string reason,bool manual,bool loginPage,bool automatic){
+  if(automatic||!manual||shuttingDown)return;
+  ShowOwnedMessage("暂时无法检查更新："+reason+(loginPage?"\n可以先登录使用，稍后再检查更新。":"\n当前版本可继续使用，无需卸载重装。"),"软件更新",MessageBoxButton.OK,MessageBoxImage.Information);
+ }
+ /// <summary>
+ /// Runs on a worker thread for the sidebar button, which holds connecting (spinner, cancel on
+ /// click) while sign-in, recovery or a tunnel change is still in progress. Once they settle it
+ /// drops connecting, which CheckForUpdateSafe refuses, and runs the real manual check; the
+ /// operation's updateCheckBusy keeps connect out meanwhile.
+ /// </summary>
+ private void WaitForUpdateReadiness(){
+  var wait=Stopwatch.StartNew();
+  while(authBusy||recovering||(tunnelState!=TunnelState.Disconnected&&tunnelState!=TunnelState.Connected)){
+   if(cancelRequested){cancelRequested=false;throw new OperationCanceledException("已取消检查更新");}
+   if(wait.ElapsedMilliseconds>=30000)throw new System.TimeoutException("连接正在处理中，请稍后再检查更新。");
+   Thread.Sleep(200);
+  }
+  connecting=false;
+  CheckForUpdateSafe(true);
+ }
+ private bool ShowUpdateChoice(string latest){
+  return ShowOwnedMessage("发现新版本 "+latest+"（当前 "+AppVersion+"）。\n\n现在下载并安装吗？安装前会断开加速并恢复普通网络。","软件更新",MessageBoxButton.YesNo,MessageBoxImage.Question)==MessageBoxResult.Yes;
+ }
+ private void ShowUpdateProgress(string latest){
+  CloseUpdateProgress();
+  updateStatus=new TextBlock{Text="正在下载新版本 "+latest+"…",Margin=new Thickness(0,0,0,12)};
+  updateProgress=new ProgressBar{Minimum=0,Maximum=100,Height=18};
+  var cancel=new Button{Content="取消更新",Width=100,Height=32,Margin=new Thickness(0,16,0,0),HorizontalAlignment=HorizontalAlignment.Right};
+  var panel=new StackPanel{Margin=new Thickness(24)};panel.Children.Add(updateStatus);panel.Children.Add(updateProgress);panel.Children.Add(cancel);
+  var window=new Window{Title="软件更新",Width=420,Height=190,ResizeMode=ResizeMode.NoResize,WindowStartupLocation=WindowStartupLocation.CenterOwner,Owner=this,ShowInTaskbar=false,Content=panel};
+  // Closing the window by hand cancels the download the same way as the button.
+  cancel.Click+=delegate{updateCancelled=true;cancel.IsEnabled=false;updateStatus.Text="正在取消更新…";};
+  window.Closed+=delegate{if(updateWindow==window){updateCancelled=true;updateWindow=null;}};
+  updateWindow=window;window.Show();
+ }
+ private void SetUpdateProgress(int percent,string status){
+  if(updateWindow==null)return;
+  updateProgress.Value=Math.Max(0,Math.Min(100,percent));
+  updateStatus.Text=status??"正在下载更新… "+percent+"%";
+ }
+ private void CloseUpdateProgress(){
+  var window=updateWindow;updateWindow=null;
+  if(window!=null)window.Close();
  }
  private IEnumerable<string> UpdateOrigins() {
   string[] baked={"https://control-a.example:2083","https://control-b.example:2083","https://mirror.example"};
