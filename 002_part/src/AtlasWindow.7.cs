@@ -419,12 +419,11 @@ public sealed partial class AtlasWindow : Window
 
     private void CancelConnectSafe()
     {
-        // The running attempt sees the flag at its next CheckCancelled and unwinds through its own
-        // cleanup; the button stays off until that attempt has finished.
+        // The running attempt (or the sidebar's wait for update readiness) sees the flag at its next
+        // check and unwinds through its own cleanup.
         if (!connecting) return;
         cancelRequested = true;
-        connect.IsEnabled = false;
-        live.Text = "正在停止连接";
+        if (tunnelState == TunnelState.Connecting) live.Text = "正在停止连接";
     }
 
     /// <summary>

@@ -34,7 +34,7 @@ public static class DynamicPolicyModule {
         var root = (Dictionary<string, object>)json.DeserializeObject(new UTF8Encoding(false, true).GetString(payload));
         long issued = Convert.ToInt64(root["issuedAt"]), expires = Convert.ToInt64(root["expiresAt"]);
         long serverNow = response.TryGetValue("_atlasHttpsResponseTimeMs", out serverValue) ? Convert.ToInt64(serverValue) : 0;
-        if (issued <= 0 || expires <= issued || serverNow <= 0 || serverNow < issued - 60000 || serverNow >= expires) throw new InvalidDataException("线路策略签名不在有效期内");
+        if (issued <= 0 || expires <= issued || serverNow < issued - 60000 || serverNow >= expires) throw new InvalidDataException("线路策略签名不在有效期内");
         return json.Serialize(root["config"]);
     }
     /// <summary>
