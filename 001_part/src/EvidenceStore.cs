@@ -81,9 +81,10 @@ internal static class ProcessIdentity {
 	/// </summary>
 	internal static string ImagePath(int pid) { IntPtr handle=OpenProcess(0x1000,false,pid); if(handle==IntPtr.Zero) return null; try { var path=new StringBuilder(32768); int size=path.Capacity; return QueryFullProcessImageName(handle,0,path,ref size)?Path.GetFullPath(path.ToString()):null; } finally { CloseHandle(handle); } }
 	/// <summary>
-	/// Any exception, including a process that exits meanwhile, is treated as no match.
+	/// Needs no HasExited, which an unelevated caller cannot query on the elevated core: a process
+	/// that is gone has no image path, and any exception is treated as no match.
 	/// </summary>
-	internal static bool Matches(Process process,string expected) { try { return !process.HasExited && String.Equals(ImagePath(process.Id),Path.GetFullPath(expected),StringComparison.OrdinalIgnoreCase); } catch { return false; } }
+	internal static bool Matches(Process process,string expected) { try { return String.Equals(ImagePath(process.Id),Path.GetFullPath(expected),StringComparison.OrdinalIgnoreCase); } catch { return false; } }
 }
 
 internal sealed class StartupFence:IDisposable {

@@ -130,6 +130,8 @@ public sealed partial class AtlasWindow : System.Windows.Window {
             localRecoveryAttempts++;
             if(localRecoveryAttempts<3){
                 nextLocalRecoveryUtc=DateTime.UtcNow.AddSeconds(5*localRecoveryAttempts);
+                // The failed reconnect cleared connected; Tick skips the next attempt without it.
+                connected=true;
                 live.Text="专线恢复失败 · 即将重试（"+localRecoveryAttempts+"/3）";
                 return;
             }

@@ -178,9 +178,7 @@ bool dnsRule=false,ipv6Reject=false;
 foreach(object item in List(route["rules"]))
 {
 var rule=Dict(item);
-// Unlike the other two validators, a rule without an action key throws here instead of being
-// skipped.
-string action=Convert.ToString(rule["action"]);
+string action=Convert.ToString(rule.ContainsKey("action")?rule["action"]:"");
 if(Convert.ToString(rule.ContainsKey("protocol")?rule["protocol"]:"")=="dns"&&action=="hijack-dns")dnsRule=true;
 if(Convert.ToString(rule.ContainsKey("ip_version")?rule["ip_version"]:"")=="6"&&action=="reject")ipv6Reject=true;
 }

@@ -710,7 +710,7 @@ public sealed partial class AtlasWindow : Window
                     WriteConnectionDiagnosticSafe(lineId, 0, "event=core_stop gracefulResult=" + gracefulResult);
                     // Identity is checked again before the forced kill. Between the checks the
                     // process may have exited and its PID been reused by an unrelated program.
-                    if (!process.HasExited && ProcessIdentity.Matches(process, singBoxPath))
+                    if (ProcessIdentity.Matches(process, singBoxPath))
                         ElevatedSafe(Path.Combine(Environment.SystemDirectory, "taskkill.exe"), "/F /T /PID " + process.Id, 5000);
                 }
                 catch { }
