@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Numerics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -468,10 +469,32 @@ return result;
 void Keys()
 {
 if(privateKey!=""&&publicKey!="")return;
-byte[] prv=new byte[32],pub=new byte[32];
-using(var rng=RandomNumberGenerator.Create()){rng.GetBytes(prv);rng.GetBytes(pub);}
+byte[] prv=new byte[32];
+using(var rng=RandomNumberGenerator.Create())rng.GetBytes(prv);
+// An X25519 pair (RFC 7748): the clamped private scalar times the base point u=9 is the public key.
+prv[0]&=248;prv[31]&=127;prv[31]|=64;
 privateKey=Convert.ToBase64String(prv);
-publicKey=Convert.ToBase64String(pub);
+publicKey=Convert.ToBase64String(X25519BasePoint(prv));
+}
+
+static byte[] X25519BasePoint(byte[] scalar)
+{
+BigInteger p=BigInteger.Pow(2,255)-19,k=new BigInteger(scalar.Concat(new byte[]{0}).ToArray()),x2=1,z2=0,x3=9,z3=1;
+bool swap=false;
+// The Montgomery ladder over projective x and z coordinates.
+for(int t=254;t>=0;t--)
+{
+bool bit=!(k>>t).IsEven;
+if(swap!=bit){var s=x2;x2=x3;x3=s;s=z2;z2=z3;z3=s;}
+swap=bit;
+BigInteger a=x2+z2,aa=a*a%p,b=x2-z2,bb=b*b%p,e=aa-bb,da=(x3-z3)*a%p,cb=(x3+z3)*b%p;
+x3=BigInteger.Pow(da+cb,2)%p;z3=9*BigInteger.Pow(da-cb,2)%p;x2=aa*bb%p;z2=e*(aa+121665*e)%p;
+}
+if(swap){x2=x3;z2=z3;}
+BigInteger u=(x2*BigInteger.ModPow((z2%p+p)%p,p-2,p)%p+p)%p;
+byte[] raw=u.ToByteArray(),result=new byte[32];
+Array.Copy(raw,result,Math.Min(raw.Length,32));
+return result;
 }
 
 static string Run(string file,string args,string input)
@@ -480,9 +503,10 @@ var p=new ProcessStartInfo{FileName=file,Arguments=args,UseShellExecute=false,Re
 using(var process=Process.Start(p))
 {
 if(input!=null){process.StandardInput.Write(input);process.StandardInput.Close();}
-// Standard output is read to its end before standard error; process.WaitForExit comes after the
-// reads so that a full pipe cannot stall the child process.
-string output=process.StandardOutput.ReadToEnd(),error=process.StandardError.ReadToEnd();
+// Standard error is read in the background while standard output is read to its end, and
+// process.WaitForExit comes after the reads, so a full pipe cannot stall the child process.
+var errorRead=process.StandardError.ReadToEndAsync();
+string output=process.StandardOutput.ReadToEnd(),error=errorRead.Result;
 process.WaitForExit();
 if(process.ExitCode!=0)throw new Exception(error);
 return output;
@@ -513,10 +537,9 @@ if(process.ExitCode!=0)throw new Exception("网络组件操作失败，错误码
 
 bool WaitServiceSafe(string name,int ms)
 {
-// Environment.TickCount is a signed int that wraps around about every 24.9 days, so this deadline
-// comparison depends on the current tick value.
-int timeout=Environment.TickCount+ms;
-while(Environment.TickCount<timeout)
+// Environment.TickCount wraps about every 24.9 days; the elapsed difference stays right across the wrap.
+int start=Environment.TickCount;
+while(Environment.TickCount-start<ms)
 {
 CheckCancelled();
 try{using(var sc=new ServiceController(name)){if(sc.Status==ServiceControllerStatus.Running)return true;}}catch{}

@@ -30,11 +30,10 @@ public sealed partial class AtlasWindow : Window
     private void WaitForWatchdogCleanupSafe(int timeout)
     {
         string watchdogRequest = Path.Combine(CommonDataDir, "cleanup.request");
-        // Environment.TickCount wraps about every 24.9 days. Near the wrap, end can overflow to
-        // negative and the loop ends at once; the same applies to the other TickCount deadlines
-        // here.
-        int end = Environment.TickCount + timeout;
-        while (Environment.TickCount < end)
+        // Environment.TickCount wraps about every 24.9 days, so each wait here compares the elapsed
+        // difference, which stays right across the wrap.
+        int start = Environment.TickCount;
+        while (Environment.TickCount - start < timeout)
         {
             // Done only when the watchdog has consumed its request file and no core remains. The
             // short sleep then gives the watchdog time to finish after removing the file.
@@ -66,14 +65,14 @@ public sealed partial class AtlasWindow : Window
 
     private void WaitForAcceleratorExit(int timeout)
     {
-        int end = Environment.TickCount + timeout;
-        while (AnySingBoxAlive() && Environment.TickCount < end) Thread.Sleep(200);
+        int start = Environment.TickCount;
+        while (AnySingBoxAlive() && Environment.TickCount - start < timeout) Thread.Sleep(200);
     }
 
     private bool WaitAcceleratorStopped(int ms)
     {
-        int end = Environment.TickCount + ms;
-        while (Environment.TickCount < end)
+        int start = Environment.TickCount;
+        while (Environment.TickCount - start < ms)
         {
             // CheckCancelled may throw, which aborts the wait from the connect flow.
             CheckCancelled();
@@ -200,8 +199,8 @@ public sealed partial class AtlasWindow : Window
 
     private bool WaitManagedTunnelAdapterDownSafe(int timeout)
     {
-        int end = Environment.TickCount + timeout;
-        while (Environment.TickCount < end)
+        int start = Environment.TickCount;
+        while (Environment.TickCount - start < timeout)
         {
             CheckCancelled();
             if (!ManagedTunnelAdapterAliveSafe()) return true;
@@ -240,8 +239,8 @@ public sealed partial class AtlasWindow : Window
 
     private static bool WaitService(string name, int ms)
     {
-        int end = Environment.TickCount + ms;
-        while (Environment.TickCount < end)
+        int start = Environment.TickCount;
+        while (Environment.TickCount - start < ms)
         {
             try { using (var sc = new ServiceController(name)) { if (sc.Status == ServiceControllerStatus.Running) return true; } }
             catch { }
@@ -311,7 +310,8 @@ public sealed partial class AtlasWindow : Window
         req.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
         req.KeepAlive = false;
         req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-        using (WebResponse resp = req.GetResponse()) using (StreamReader reader = new StreamReader(resp.GetResponseStream())) return reader.ReadToEnd().Trim();
+        try { using (WebResponse resp = req.GetResponse()) using (StreamReader reader = new StreamReader(resp.GetResponseStream())) return reader.ReadToEnd().Trim(); }
+        catch (WebException e) { if (e.Response != null) e.Response.Close(); throw; }
     }
 
     private static string Fingerprint()

@@ -511,7 +511,6 @@ public sealed partial class AtlasWindow : Window
             // The cache is saved on every successful refresh, but the view is redrawn only when
             // the account signature changed.
             SaveAccountCacheSafe();
-            quota.Text = "";
             if (previousSignature != refreshedSignature) ShowAccount();
         }
         catch (WebException ex)

@@ -127,7 +127,8 @@ public static class OfficialWebsite{
  /// </summary>
  public static bool Reachable(string site){var r=(HttpWebRequest)WebRequest.Create(site);r.Method="HEAD";r.Timeout=2500;r.ReadWriteTimeout=2500;r.AllowAutoRedirect=false;
   r.UserAgent="AtlasIP-Windows/"+RuntimeBuild.Version;
-  using(var response=(HttpWebResponse)r.GetResponse()){int code=(int)response.StatusCode;return code>=200&&code<300;}}}
+  try{using(var response=(HttpWebResponse)r.GetResponse()){int code=(int)response.StatusCode;return code>=200&&code<300;}}
+  catch(WebException e){if(e.Response!=null)e.Response.Close();throw;}}}
 public static class GameAssetCatalog{
  /// <summary>
  /// Matches run top to bottom and the first hit wins. Short codes like "cod" and "lol" must match

@@ -65,8 +65,10 @@ public sealed partial class AtlasWindow : Window {
    if(CompareVersion(System.Reflection.AssemblyName.GetAssemblyName(target).Version.ToString(),latest)!=0)
     throw new Exception("更新包版本与发布信息不符，停止安装");
    // Tunnel teardown holds lifecycleGate so it cannot interleave with connect or recovery. Leak
-   // protection must be disarmed first; otherwise the install stops and the tunnel is left as is.
+   // protection must be disarmed first; otherwise the install stops and the tunnel and its state are
+   // left as they were.
    lifecycleGate.Wait();
+   TunnelState before=tunnelState;
    try{
     CheckUpdateCancelled();
     tunnelState=TunnelState.Disconnecting;
@@ -75,7 +77,7 @@ public sealed partial class AtlasWindow : Window {
     // Installing while a tunnel process survives is refused.
     if(AnySingBoxAlive())throw new Exception("旧连接组件未退出，未开始安装");
     tunnelState=TunnelState.Disconnected;
-   }finally{lifecycleGate.Release();}
+   }catch{tunnelState=before;throw;}finally{lifecycleGate.Release();}
    CheckUpdateCancelled();
    Dispatcher.Invoke((Action)delegate{
     // runas asks for elevation; Process.Start can return null, which is treated as failure before

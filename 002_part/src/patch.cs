@@ -69,7 +69,7 @@ static class TrustedServerClock {
             foreach (var authority in TrustedClockSources.Authorities) {
                 KeyValuePair<System.Uri, System.Security.Cryptography.RSAParameters> fixedAuthority = authority;
                 // Never block certificate validation for an unbounded time on a single unresponsive authority.
-                tasks.Add(System.Threading.Tasks.Task.Run(() => { try { return Fetch(fixedAuthority.Key, fixedAuthority.Value, ProofTimeoutMs); } catch (System.IO.IOException) { return 0L; } catch (System.Net.WebException) { return 0L; } catch (FormatException) { return 0L; } catch (System.Security.Cryptography.CryptographicException) { return 0L; } }));
+                tasks.Add(System.Threading.Tasks.Task.Run(() => { try { return Fetch(fixedAuthority.Key, fixedAuthority.Value, ProofTimeoutMs); } catch (System.IO.IOException) { return 0L; } catch (System.Net.WebException e) { if (e.Response != null) e.Response.Close(); return 0L; } catch (FormatException) { return 0L; } catch (System.Security.Cryptography.CryptographicException) { return 0L; } }));
             }
             var racing = System.Diagnostics.Stopwatch.StartNew();
             // The first valid answer wins. Slower tasks are left running, and their results are
