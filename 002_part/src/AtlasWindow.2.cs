@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 
 public sealed partial class AtlasWindow : Window {
-  private void ShowAddPortsWindowV2(string selectedIp, long selectedExpires) {
+  private void ShowAddPortsWindow(string selectedIp, long selectedExpires) {
     var choices=new List<Dictionary<string,object>>();
     // Only lines with a non-blank publicIp are offered. choices and the combo items stay
     // index-aligned, which refresh relies on.
@@ -156,14 +156,14 @@ public sealed partial class AtlasWindow : Window {
   /// Routes "ports" and "traffic" to their dialogs. Any other action shows the fixed renewal price.
   /// </summary>
   private void ShowServicePrice(string action, string ip, long expires) {
-    if(action=="ports"){ ShowAddPortsWindowV2(ip,expires); return; }
-    if(action=="traffic"){ ShowAddTrafficWindowV2(ip); return; }
+    if(action=="ports"){ ShowAddPortsWindow(ip,expires); return; }
+    if(action=="traffic"){ ShowAddTrafficWindow(ip); return; }
     // The IP line is left out when no IP is given.
     string ipLine=string.IsNullOrEmpty(ip) ? "" : "\n专属 IP："+ip;
     ShowOwnedMessage("专属 IP 续费"+ipLine+"\n\n价格：318 USDT / 季度，包含10个端口。\n\n请与管理员联系办理。","续费",MessageBoxButton.OK,MessageBoxImage.Asterisk);
   }
 
-  private void ShowAddTrafficWindowV2(string selectedIp) {
+  private void ShowAddTrafficWindow(string selectedIp) {
     var ips=new List<string>();
     // Only non-blank publicIp values are listed. Duplicate IPs would each appear, and IndexOf
     // below picks the first one.

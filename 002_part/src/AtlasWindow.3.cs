@@ -184,13 +184,13 @@ public sealed partial class AtlasWindow : Window {
   /// Milliseconds since the Unix epoch in UTC, the same unit expiresAt is compared in.
   /// </summary>
   private static long UnixMilliseconds(){return(long)(DateTime.UtcNow-new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc)).TotalMilliseconds;}
-  private void ShowProtection(){OpenDetail("网络保护","轻量防劫持与防泄露，不扫描流量、不影响带宽");detailCards.Children.Add(Card("出口保护","已开启","连接时验证公网出口 IP，发现流量绕过所选线路会停止当前通道并恢复普通网络。"));detailCards.Children.Add(Card("DNS 防泄露","已开启","DNS 仅通过当前专属通道解析并验证出口，阻止本地路由器或运营商 DNS 劫持。"));detailCards.Children.Add(Card("IPv6 防泄露","已开启","连接期间阻止 IPv6 绕过专属通道；断开后立即恢复系统原有网络。"));detailCards.Children.Add(Card("系统设置保护","保持原状","不做流量扫描、不限速、不写入永久防火墙规则，也不修改现有线路参数。"));detailCards.Children.Add(Card("当前网络状态",connect.IsEnabled?"普通网络":"专属 IP 已连接",connect.IsEnabled?"当前没有运行凌境游戏加速通道。":"断开或异常退出后将自动恢复普通网络。"));}
-  private void ShowSettings(){OpenDetail("设置","客户端、设备与网络组件信息");detailCards.Children.Add(Card("自动登录","已开启","登录凭据使用当前 Windows 用户的数据保护功能加密保存。"));detailCards.Children.Add(Card("可用线路","由后台授权动态显示","客户端仅显示当前账号已授权的出口 IP；后台新增线路后会自动同步。"));detailCards.Children.Add(Card("当前设备",Environment.MachineName,"设备指纹在本机生成，不显示给其他客户。"));detailCards.Children.Add(Card("线路策略","仅显示已授权 IP · 手动选择","客户端不会显示未授权节点，也不会擅自选择或切换线路。"));detailCards.Children.Add(Card("DNS 防污染","节点专用 DNS · 自动清理缓存","避免本地路由器或运营商返回错误地址，并过滤异常 IPv6。"));detailCards.Children.Add(Card("完全异步网络任务","连接和账号刷新互不阻塞","连接期间暂停自动刷新，所有网络等待都在后台执行。"));detailCards.Children.Add(Card("客户端版本",AppVersion,"多入口容错 · 授权自动同步"));}
+  private void ShowProtectionWithStatus(){OpenDetail("网络保护","轻量防劫持与防泄露，不扫描流量、不影响带宽");detailCards.Children.Add(Card("出口保护","已开启","连接时验证公网出口 IP，发现流量绕过所选线路会停止当前通道并恢复普通网络。"));detailCards.Children.Add(Card("DNS 防泄露","已开启","DNS 仅通过当前专属通道解析并验证出口，阻止本地路由器或运营商 DNS 劫持。"));detailCards.Children.Add(Card("IPv6 防泄露","已开启","连接期间阻止 IPv6 绕过专属通道；断开后立即恢复系统原有网络。"));detailCards.Children.Add(Card("系统设置保护","保持原状","不做流量扫描、不限速、不写入永久防火墙规则，也不修改现有线路参数。"));detailCards.Children.Add(Card("当前网络状态",connect.IsEnabled?"普通网络":"专属 IP 已连接",connect.IsEnabled?"当前没有运行凌境游戏加速通道。":"断开或异常退出后将自动恢复普通网络。"));}
+  private void ShowSettingsInfo(){OpenDetail("设置","客户端、设备与网络组件信息");detailCards.Children.Add(Card("自动登录","已开启","登录凭据使用当前 Windows 用户的数据保护功能加密保存。"));detailCards.Children.Add(Card("可用线路","由后台授权动态显示","客户端仅显示当前账号已授权的出口 IP；后台新增线路后会自动同步。"));detailCards.Children.Add(Card("当前设备",Environment.MachineName,"设备指纹在本机生成，不显示给其他客户。"));detailCards.Children.Add(Card("线路策略","仅显示已授权 IP · 手动选择","客户端不会显示未授权节点，也不会擅自选择或切换线路。"));detailCards.Children.Add(Card("DNS 防污染","节点专用 DNS · 自动清理缓存","避免本地路由器或运营商返回错误地址，并过滤异常 IPv6。"));detailCards.Children.Add(Card("完全异步网络任务","连接和账号刷新互不阻塞","连接期间暂停自动刷新，所有网络等待都在后台执行。"));detailCards.Children.Add(Card("客户端版本",AppVersion,"多入口容错 · 授权自动同步"));}
   /// <summary>
   /// Zero or negative means no record; other values are Unix milliseconds shown in local time.
   /// </summary>
   private static string Date(long value){return value<=0?"暂无记录":DateTimeOffset.FromUnixTimeMilliseconds(value).LocalDateTime.ToString("yyyy-MM-dd HH:mm");}
-  private void ShowSettingsSafe(){
+  private void ShowRouteStrategySettings(){
     OpenDetail("设置","选择线路策略与关闭窗口行为");
     StackPanel strategy=new StackPanel();
     strategy.Children.Add(new TextBlock{Text="线路选择策略",FontSize=15,FontWeight=FontWeights.SemiBold,Foreground=new SolidColorBrush(Color.FromRgb(23,35,62))});
@@ -201,8 +201,8 @@ public sealed partial class AtlasWindow : Window {
     strategy.Children.Add(new TextBlock{Text="自动模式只会使用后台已授权线路；当前线路失败时自动清理并尝试下一条。",TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,14,0,0),Foreground=new SolidColorBrush(Color.FromRgb(104,122,155))});
     // The chosen mode is written to disk and the page rebuilt, so the "current" line shows the new
     // choice.
-    auto.Click+=delegate{File.WriteAllText(RouteModeFile,"auto");ShowSettingsSafe();};
-    manual.Click+=delegate{File.WriteAllText(RouteModeFile,"manual");ShowSettingsSafe();};
+    auto.Click+=delegate{File.WriteAllText(RouteModeFile,"auto");ShowRouteStrategySettings();};
+    manual.Click+=delegate{File.WriteAllText(RouteModeFile,"manual");ShowRouteStrategySettings();};
     detailCards.Children.Add(SettingsPanel(strategy));
 
     StackPanel close=new StackPanel();
@@ -215,14 +215,14 @@ public sealed partial class AtlasWindow : Window {
     Button ask=SettingButton("每次询问",true);Button background=SettingButton("后台运行",false);Button exit=SettingButton("退出程序",false);Grid.SetColumn(background,1);Grid.SetColumn(exit,2);
     buttons.Children.Add(ask);buttons.Children.Add(background);buttons.Children.Add(exit);close.Children.Add(buttons);
     // Asking is stored as the absence of the file, so it is deleted rather than written.
-    ask.Click+=delegate{try{File.Delete(CloseChoiceFile);}catch{}ShowSettingsSafe();};
-    background.Click+=delegate{File.WriteAllText(CloseChoiceFile,"minimize");ShowSettingsSafe();};
-    exit.Click+=delegate{File.WriteAllText(CloseChoiceFile,"exit");ShowSettingsSafe();};
+    ask.Click+=delegate{try{File.Delete(CloseChoiceFile);}catch{}ShowRouteStrategySettings();};
+    background.Click+=delegate{File.WriteAllText(CloseChoiceFile,"minimize");ShowRouteStrategySettings();};
+    exit.Click+=delegate{File.WriteAllText(CloseChoiceFile,"exit");ShowRouteStrategySettings();};
     detailCards.Children.Add(SettingsPanel(close));
     detailCards.Children.Add(Card("连接保护","可停止 · 有超时 · 自动回退","连接期间再次点击蓝色圆形按钮即可停止。"));
     detailCards.Children.Add(Card("客户端版本","2.6.0","线路已切换 TCP/TLS 智能加速通道。"));
   }
-  private void ShowSettingsFinal(){
+  private void ShowSettings(){
     OpenDetail("设置","线路连接与关闭窗口行为");
     detailCards.Children.Add(Card("可用线路","由后台授权动态显示","客户端仅显示当前账号已授权的出口 IP；后台新增线路后会自动同步。"));
     detailCards.Children.Add(Card("线路选择","手动选择已授权出口 IP","客户端严格连接当前选中的 IP，不会擅自切换到其他线路。"));
@@ -233,19 +233,19 @@ public sealed partial class AtlasWindow : Window {
     Grid buttons=new Grid();buttons.ColumnDefinitions.Add(new ColumnDefinition());buttons.ColumnDefinitions.Add(new ColumnDefinition());buttons.ColumnDefinitions.Add(new ColumnDefinition());
     Button ask=SettingButton("每次询问",true);Button background=SettingButton("后台运行",false);Button exit=SettingButton("退出程序",false);Grid.SetColumn(background,1);Grid.SetColumn(exit,2);
     buttons.Children.Add(ask);buttons.Children.Add(background);buttons.Children.Add(exit);close.Children.Add(buttons);
-    ask.Click+=delegate{try{File.Delete(CloseChoiceFile);}catch{}ShowSettingsFinal();};
-    background.Click+=delegate{File.WriteAllText(CloseChoiceFile,"minimize");ShowSettingsFinal();};
-    exit.Click+=delegate{File.WriteAllText(CloseChoiceFile,"exit");ShowSettingsFinal();};
+    ask.Click+=delegate{try{File.Delete(CloseChoiceFile);}catch{}ShowSettings();};
+    background.Click+=delegate{File.WriteAllText(CloseChoiceFile,"minimize");ShowSettings();};
+    exit.Click+=delegate{File.WriteAllText(CloseChoiceFile,"exit");ShowSettings();};
     detailCards.Children.Add(SettingsPanel(close));
     detailCards.Children.Add(Card("连接保护","可停止 · 独立超时 · 自动恢复","连接失败或取消时只清理当前凌境游戏加速通道并恢复普通网络。"));
     detailCards.Children.Add(Card("客户端版本",AppVersion,"多入口容错 · 失败自动恢复普通网络"));
     AddErrorReportingSettings();
   }
   /// <summary>
-  /// Shows the protection cards without the last one, the network-status card, since ShowProtection
-  /// adds that card last.
+  /// Shows the protection cards without the last one, the network-status card, since
+  /// ShowProtectionWithStatus adds that card last.
   /// </summary>
-  private void ShowProtectionClean(){ShowProtection();if(detailCards.Children.Count>0)detailCards.Children.RemoveAt(detailCards.Children.Count-1);}
+  private void ShowProtection(){ShowProtectionWithStatus();if(detailCards.Children.Count>0)detailCards.Children.RemoveAt(detailCards.Children.Count-1);}
   /// <summary>
   /// An account with no lines shows one placeholder card and no line cards.
   /// </summary>

@@ -29,7 +29,7 @@ public sealed partial class AtlasWindow : Window {
             disconnect.Content = "恢复本机 IP";
             disconnect.Visibility = Visibility.Visible;
             connect.IsEnabled = false;
-            await Task.Run(new Action(CleanupTunnelStep));
+            await Task.Run(CleanupTunnelSafe);
             // The loop returns at once if one is already running, so repeated faults never start a
             // second one.
             StartProtectedRecoveryLoop();
@@ -41,7 +41,7 @@ public sealed partial class AtlasWindow : Window {
         }
 
         live.Text = "通道已退出，正在恢复网络";
-        await Task.Run(new Action(CleanupTunnelFinal));
+        await Task.Run(CleanupTunnelSafe);
         tunnelState = TunnelState.Disconnected;
         ResetDisconnectedSafe();
         live.Text = string.IsNullOrEmpty(failure) ? "未连接 · 普通网络已恢复" : "专线恢复失败 · 普通网络已恢复";

@@ -44,7 +44,7 @@ public sealed partial class AtlasWindow : Window
             tunnelState = TunnelState.Disconnecting;
             recovering = false;
             preserveLeakProtectionDuringRecovery = false;
-            bool restored = await System.Threading.Tasks.Task.Run<bool>(() => DisarmLeakProtectionStep());
+            bool restored = await System.Threading.Tasks.Task.Run(DisarmLeakProtectionSafe);
             // A failed restore is only treated as fatal while the leak-protection marker file
             // exists. The state then stays Faulted and cleanup is skipped. The finally block still
             // releases the gate on this return.

@@ -250,9 +250,9 @@ public sealed partial class AtlasWindow : Window
         N<Button>("NavAcceleration").Click += delegate {HideDetail();};
         N<Button>("NavStatus").Click += delegate{ShowLineDetails();};
         N<Button>("NavDevices").Click += delegate{ShowDevices();};
-        N<Button>("NavProtection").Click += delegate{ShowProtectionClean();};
+        N<Button>("NavProtection").Click += delegate{ShowProtection();};
         N<Button>("NavMobile").Click += delegate{ShowMobileAcceleration();};
-        N<Button>("NavSettings").Click += delegate{ShowSettingsFinal();};
+        N<Button>("NavSettings").Click += delegate{ShowSettings();};
     }
     private void OpenOfficialSite()
     {

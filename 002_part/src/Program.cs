@@ -321,16 +321,10 @@ public sealed partial class AtlasWindow : Window {
  private bool CheckPhysicalNetwork(){ return PhysicalNetworkAvailableSafe();}
  private bool CheckTunnelComponent(){ return AnySingBoxAlive();}
  private string DetectExpectedPublicIp(){ return DetectPublicIpForExpected(publicIp); }
- private void CleanupTunnelStep(){ CleanupTunnelSafe(); }
- private void CleanupTunnelRetry(){ CleanupTunnelSafe(); }
  private string RunConnectWorkflow(){ return ConnectWorkflowSafe(ConnectionCandidates()); }
  private void RepairNetworkStack(){ VerifyCleanupForMaintenanceSafe(); Reliability.RunBounded(Path.Combine(Environment.SystemDirectory,"ipconfig.exe"),"/flushdns",15000); Reliability.RunBounded(Path.Combine(Environment.SystemDirectory,"netsh.exe"),"interface ip delete destinationcache",15000); }
  private static bool IsRemoteDesktopClient(object x){ return string.Equals(Convert.ToString(x),"mstsc.exe",StringComparison.OrdinalIgnoreCase); }
  private static bool IsRemoteDesktopApp(object x){ return string.Equals(Convert.ToString(x),"msrdc.exe",StringComparison.OrdinalIgnoreCase); }
- private bool DisarmLeakProtectionStep(){ return DisarmLeakProtectionSafe(); }
- private void CleanupTunnelFinal(){ CleanupTunnelSafe(); }
- private void VerifyCleanupStep(){ VerifyCleanupForMaintenanceSafe(); }
- private void VerifyCleanupRetry(){ VerifyCleanupForMaintenanceSafe(); }
  private sealed class MobileLineChoice {
   public string Id;
   public string Label;
