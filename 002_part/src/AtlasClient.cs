@@ -91,7 +91,7 @@ public sealed partial class AtlasWindow : Window{
   string username=null,password=null;
   // Input is validated locally before taking the epoch or busy flag, so a rejected form never
   // cancels other auth work.
-  if(authBusy||shuttingDown||updateCheckBusy)return;username=user.Text.Trim();password=pass.Password;string input=RegistrationInput.Problem(username,password);if(input.Length>0){ShowOwnedMessage(input,"请检查注册信息",MessageBoxButton.OK,MessageBoxImage.Information);return;}int epoch=++authEpoch;SetAuthBusy(true);ErrorReporting.SetLoginAttempt(username);
+  if(authBusy||shuttingDown||updateCheckBusy)return;username=user.Text.Trim();password=pass.Password;string problem=RegistrationInput.Problem(username,password);if(problem.Length>0){ShowOwnedMessage(problem,"请检查注册信息",MessageBoxButton.OK,MessageBoxImage.Information);return;}int epoch=++authEpoch;SetAuthBusy(true);ErrorReporting.SetLoginAttempt(username);
   try{await Task.Run(()=>Post("/api/client/register",new Dictionary<string,object>{{"username",username},{"password",password}},"",12000));if(!shuttingDown&&epoch==authEpoch)ShowOwnedMessage("注册成功，现在可以登录。专属 IP 由管理员后台分配。","注册完成",MessageBoxButton.OK,MessageBoxImage.Information);
   }catch(Exception e){ErrorReporting.CaptureException(e,"register");if(!shuttingDown&&epoch==authEpoch)ShowOwnedMessage(Error(e),"注册未完成",MessageBoxButton.OK,MessageBoxImage.Warning);}
   finally{ErrorReporting.ClearLoginAttempt();if(epoch==authEpoch)SetAuthBusy(false);}

@@ -96,8 +96,8 @@ foreach(object item in List(route["rules"])){var rule=Dict(item);string action=C
 if(rule.ContainsKey("process_name")){var names=List(rule["process_name"]);bool mstsc=names.Cast<object>().Any(x=>String.Equals(Convert.ToString(x),"mstsc.exe",StringComparison.OrdinalIgnoreCase));bool msrdc=names.Cast<object>().Any(x=>String.Equals(Convert.ToString(x),"msrdc.exe",StringComparison.OrdinalIgnoreCase));string outbound=Convert.ToString(rule.ContainsKey("outbound")?rule["outbound"]:"");if(mstsc&&msrdc&&Convert.ToString(rule["network"])=="tcp"&&outbound=="rdp-tcp")remoteTcp=true;if(mstsc&&msrdc&&Convert.ToString(rule["network"])=="udp"&&outbound=="rdp-udp")remoteUdp=true;}}
 if(!dnsRule||!ipv6Reject||!remoteTcp||!remoteUdp)throw new Exception("UDP 线路缺少防泄漏或远程桌面分流规则");
 var tags=new HashSet<string>();
-// Server names are compared case-sensitively here, while the dynamic check on line 40 ignores
-// case.
+// Server names are compared case-sensitively here, while ValidateSignedDynamicConfigPayload
+// ignores case.
 foreach(object item in List(root["outbounds"])){var outbound=Dict(item);string type=Convert.ToString(outbound["type"]).ToLowerInvariant();if(type=="direct")continue;if(type!="tuic"||Convert.ToString(outbound["server"])!=expectedIp)throw new Exception("UDP 线路出口范围异常");
 int port=Convert.ToInt32(outbound["server_port"]);if(port!=5455&&port!=5456)throw new Exception("UDP 线路端口异常");
 if(Convert.ToString(outbound["congestion_control"])!="cubic"||Convert.ToString(outbound["udp_relay_mode"])!="native"||Convert.ToBoolean(outbound["zero_rtt_handshake"]))throw new Exception("UDP 线路传输策略异常");
@@ -345,7 +345,7 @@ Dictionary<string,object> RequestJson(string path,Dictionary<string,object> payl
 string operationId=path.Contains("connect-config")&&!String.IsNullOrEmpty(connectionFlowId)?connectionFlowId:Guid.NewGuid().ToString("N");
 string[] requestIdentity=ErrorReporting.RequestIdentity(auth,path);
 Exception last=null;
-int attempts=0,standbyAttempts=0;
+int attempts=0,unavailablePrimaries=0;
 bool bootstrap=(auth??"").StartsWith("bk53.",StringComparison.Ordinal);
 bool update=path=="/api/client/update";
 if(path=="/api/client/login")
@@ -372,7 +372,7 @@ bool standby=IsBackupCandidate(candidate.Key);
 // A non-bootstrap call moves to a standby backend only when every primary has already failed as
 // unavailable; any other primary outcome, such as an authorization failure that was not yet
 // confirmed, stops the loop here.
-if(standby&&!bootstrap&&standbyAttempts!=confirmingPrimaryCount)break;
+if(standby&&!bootstrap&&unavailablePrimaries!=confirmingPrimaryCount)break;
 var attemptWatch=Stopwatch.StartNew();
 attempts++;
 try
@@ -410,7 +410,7 @@ if(!EntryPolicy.Unavailable(ex))throw;
 ControlDirectory.Failed(candidate.Key);
 if(!standby)
 {
-standbyAttempts++;
+unavailablePrimaries++;
 authDecision.Failed(ex);
 }
 continue;
@@ -425,7 +425,7 @@ if(!EntryPolicy.Unavailable(ex))throw;
 ControlDirectory.Failed(candidate.Key);
 if(!standby)
 {
-standbyAttempts++;
+unavailablePrimaries++;
 authDecision.Failed(ex);
 }
 continue;
@@ -474,10 +474,10 @@ using(var rng=RandomNumberGenerator.Create())rng.GetBytes(prv);
 // An X25519 pair (RFC 7748): the clamped private scalar times the base point u=9 is the public key.
 prv[0]&=248;prv[31]&=127;prv[31]|=64;
 privateKey=Convert.ToBase64String(prv);
-publicKey=Convert.ToBase64String(X25519BasePoint(prv));
+publicKey=Convert.ToBase64String(X25519PublicKey(prv));
 }
 
-static byte[] X25519BasePoint(byte[] scalar)
+static byte[] X25519PublicKey(byte[] scalar)
 {
 BigInteger p=BigInteger.Pow(2,255)-19,k=new BigInteger(scalar.Concat(new byte[]{0}).ToArray()),x2=1,z2=0,x3=9,z3=1;
 bool swap=false;

@@ -112,8 +112,8 @@ public static class ControlDirectory{
  foreach(string site in new[]{"https://ip.mirror.example"}.Concat(sources).Distinct()){
  try{ControlResponse response;
   try{using(var client=new TimedWebClient(3000)){client.Headers[HttpRequestHeader.UserAgent]="AtlasIP-Windows/"+RuntimeBuild.Version;client.Headers["X-Atlas-Continuity"]="v1";
-   string env=client.DownloadString(site+DirectoryPath);response=new ControlResponse{Status=200,Body=env,ServerNowMs=client.ServerNowMs};}}
-  catch(WebException connected){response=ControlAddressFallback.Recover(connected,new Uri(site+DirectoryPath),null,"",RuntimeBuild.Version,3000);}
+   response=new ControlResponse{Status=200,Body=client.DownloadString(site+DirectoryPath),ServerNowMs=client.ServerNowMs};}}
+  catch(WebException error){response=ControlAddressFallback.Recover(error,new Uri(site+DirectoryPath),null,"",RuntimeBuild.Version,3000);}
   if(response.Status!=200||response.ServerNowMs<=0)continue;Apply(response.Body,response.ServerNowMs,true);return;}
   catch{}}}finally{Interlocked.Exchange(ref busy,0);}}
  internal static string OfficialUrl{get{lock(gate)return officialUrl;}}

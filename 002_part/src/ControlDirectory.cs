@@ -48,8 +48,8 @@ public static class ControlAddressFallback {
     return SendCore(uri, body, "", version, timeout, headers);
   }
   private static ControlResponse SendCore(Uri uri, string body, string auth, string version, int timeout, Dictionary<string,string> extra) {
-    string host = Address(uri);
-    if (host == null) throw new InvalidOperationException("Unsupported control identity");
+    string address = Address(uri);
+    if (address == null) throw new InvalidOperationException("Unsupported control identity");
     // Only client API paths and the health endpoint may be sent over this direct path.
     if (!uri.AbsolutePath.StartsWith("/api/client/", StringComparison.Ordinal) && uri.AbsolutePath != "/api/health")
       throw new InvalidOperationException("Unsupported control operation");
@@ -62,7 +62,7 @@ public static class ControlAddressFallback {
     using (var tcp = new TcpClient()) {
       // This connects to the fixed IP address, but TLS below still authenticates against uri.Host,
       // so the certificate is checked for the expected name.
-      var asyncConnect = tcp.BeginConnect(IPAddress.Parse(host), uri.Port, null, null);
+      var asyncConnect = tcp.BeginConnect(IPAddress.Parse(address), uri.Port, null, null);
       try {
         if (!asyncConnect.AsyncWaitHandle.WaitOne(timeout)) throw new WebException("Control connect timeout", WebExceptionStatus.Timeout);
         tcp.EndConnect(asyncConnect);

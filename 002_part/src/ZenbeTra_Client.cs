@@ -197,7 +197,7 @@ public sealed class DiagnosticOutbox {
     /// <summary>
     /// A hash is either empty or 64 lowercase hex characters. Null is rejected.
     /// </summary>
-    static bool Reference(string value) { return value!=null && (value.Length==0 || Regex.IsMatch(value,"^[a-f0-9]{64}$")); }
+    static bool ValidHash(string value) { return value!=null && (value.Length==0 || Regex.IsMatch(value,"^[a-f0-9]{64}$")); }
     bool Owned(string path) { Guid g; return Path.GetExtension(path)==".bin" && Guid.TryParseExact(Path.GetFileNameWithoutExtension(path),"N",out g); }
     bool Temporary(string path) { return Regex.IsMatch(Path.GetFileName(path),@"^[a-f0-9]{32}\.bin\.[a-f0-9]{32}\.tmp$"); }
     public void Save(DiagnosticOutboxItem item) {
@@ -205,7 +205,7 @@ public sealed class DiagnosticOutbox {
         // QueuedAt may be at most 300 s ahead of the clock and must be younger than Lifetime
         // (864000000000 ticks, which is 24 hours). At most one of the session or login hashes may
         // be set.
-        if(item.QueuedAt<=0 || item.QueuedAt>now+300*TimeSpan.TicksPerSecond || now-item.QueuedAt>=Lifetime || !Reference(item.SessionHash) || !Reference(item.LoginHash) || (item.SessionHash.Length>0 && item.LoginHash.Length>0)) throw new InvalidDataException();
+        if(item.QueuedAt<=0 || item.QueuedAt>now+300*TimeSpan.TicksPerSecond || now-item.QueuedAt>=Lifetime || !ValidHash(item.SessionHash) || !ValidHash(item.LoginHash) || (item.SessionHash.Length>0 && item.LoginHash.Length>0)) throw new InvalidDataException();
         // Saving is idempotent per event id: an existing file is kept and never overwritten.
         string final=FileFor(item.Id); if(File.Exists(final)) return;
         byte[] raw=Encoding.UTF8.GetBytes(json.Serialize(new Dictionary<string,object> { {"queuedAt",item.QueuedAt},{"report",clean},{"sessionHash",item.SessionHash},{"loginHash",item.LoginHash} }));
@@ -240,7 +240,7 @@ public sealed class DiagnosticOutbox {
                 if(queuedAt<=0 || queuedAt>now+300*TimeSpan.TicksPerSecond || now-queuedAt>=Lifetime || FileFor(Convert.ToString(report["eventId"]))!=path) throw new InvalidDataException();
                 string session="", login=""; object s; object l;
                 if(wrapper.Count==4) { if(!wrapper.TryGetValue("sessionHash",out s) || !(s is string) || !wrapper.TryGetValue("loginHash",out l) || !(l is string)) throw new InvalidDataException(); session=(string)s; login=(string)l; }
-                if(!Reference(session) || !Reference(login) || (session.Length>0 && login.Length>0)) throw new InvalidDataException();
+                if(!ValidHash(session) || !ValidHash(login) || (session.Length>0 && login.Length>0)) throw new InvalidDataException();
                 result.Add(new DiagnosticOutboxItem { QueuedAt=queuedAt,Report=report,SessionHash=session,LoginHash=login });
             } catch { try { File.Delete(path); } catch { } }
         }
