@@ -208,7 +208,7 @@ bool changedUi=false;
 try
 {
 // Cleanup can wait up to 8 seconds for the adapter, so it runs off the UI thread.
-await Task.Run((Action)CleanupTunnelSafe);
+await Task.Run(CleanupTunnelSafe);
 changedUi=true;
 if(notice){healthFailures=0;ReportUsageSafe();live.Text="线路已断开";ShowOwnedMessage("当前加速线路已断开","凌境游戏加速器");}
 }

@@ -54,11 +54,10 @@ public sealed partial class AtlasWindow : Window
 
     private bool AnySingBoxAlive()
     {
-        bool? launchedAlive = LaunchedAcceleratorAliveSafe();
-        // Both checks together mean "known and still running"; null (nothing launched yet) and
+        // Only true means "known and still running"; null (nothing launched yet) and
         // false fall through to the by-path process scan, so a core left over from an earlier run
         // still counts as alive.
-        if (launchedAlive.GetValueOrDefault() && launchedAlive.HasValue) return true;
+        if (LaunchedAcceleratorAliveSafe() == true) return true;
         string executablePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "sing-box.exe");
         return FindAtlasAcceleratorPid(executablePath) > 0;
     }
@@ -286,12 +285,11 @@ public sealed partial class AtlasWindow : Window
         var attempts = new List<Task<string>>();
         foreach (string source in sources)
         {
-            string target = source;
             // All three sources are queried in parallel. A failing source yields "" instead of
             // faulting its task, and SelectExitResult picks from these within 3000 ms.
             attempts.Add(Task.Run(delegate
             {
-                try { return PublicIp(target); }
+                try { return PublicIp(source); }
                 catch { return ""; }
             }));
         }
@@ -640,10 +638,9 @@ public sealed partial class AtlasWindow : Window
 
     private void EnsureNoOldCoreSafe(string exe)
     {
-        bool? launchedAlive = LaunchedAcceleratorAliveSafe();
         // A launched core that is still running blocks a new start, and so does any other sing-box
         // process whose identity matches this exe. Two cores must not fight over the same adapter.
-        if (launchedAlive.GetValueOrDefault() && launchedAlive.HasValue) throw new Exception("旧连接组件尚未退出，已停止重复启动");
+        if (LaunchedAcceleratorAliveSafe() == true) throw new Exception("旧连接组件尚未退出，已停止重复启动");
         foreach (Process process in Process.GetProcessesByName("sing-box"))
         {
             using (process)

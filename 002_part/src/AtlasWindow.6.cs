@@ -96,7 +96,7 @@ public sealed partial class AtlasWindow : Window {
                     try {
                         // An exception from the reconnect leaves result empty, and that counts as
                         // a failed attempt. The loop then counts down from five seconds again.
-                        result = await Task.Run(new Func<string>(RunConnectWorkflow));
+                        result = await Task.Run(RunConnectWorkflow);
                     } catch {
                     }
 

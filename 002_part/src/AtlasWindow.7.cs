@@ -87,7 +87,7 @@ public sealed partial class AtlasWindow : Window
                 connecting = false;
                 recovering = false;
                 connected = false;
-                await System.Threading.Tasks.Task.Run(new Action(RepairNetworkStack));
+                await System.Threading.Tasks.Task.Run(RepairNetworkStack);
                 tunnelState = TunnelState.Disconnected;
                 ResetDisconnectedSafe();
                 ShowOwnedMessage("网络恢复完成。\n\n凌境残留组件已停止，DNS 与网络缓存已刷新。现在可以使用普通网络或重新连接。", "恢复网络", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -112,7 +112,7 @@ public static class DiagnosticFault {
         try {
             // Only the first frame whose method has a declaring type is kept, so the report holds
             // one symbol and no full trace.
-            var st = new StackTrace(cur, false); var frames = st.GetFrames();
+            var frames = new StackTrace(cur, false).GetFrames();
             if (frames != null) foreach (var f in frames) { var m = f.GetMethod(); if (m != null && m.DeclaringType != null) { d.ThrowSite = SafeSymbol(m.DeclaringType.FullName + "." + m.Name, 192); break; } }
         } catch { }
         // A reason already found from message text or status wins over the exception-type mapping

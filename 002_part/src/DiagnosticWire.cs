@@ -32,7 +32,7 @@ public static class DiagnosticWire {
             { "elapsedMs", Math.Max(0L, Math.Min(600000L, elapsed)) },
             { "attempt", Math.Max(0, Math.Min(10, attempt)) },
             { "coreAlive", core }, { "adapterAlive", adapter },
-            { "pnpCode", Math.Max(-1, Math.Min(255, pnpCode)) }, { "pnpStatus", Math.Max(-1L, Math.Min(4294967295L, pnpStatus)) },
+            { "pnpCode", Math.Max(-1, Math.Min(255, pnpCode)) }, { "pnpStatus", Math.Max(-1L, Math.Min(uint.MaxValue, pnpStatus)) },
             { "flowId", GuidValue(d.FlowId) }, { "requestId", GuidValue(d.RequestId) }, { "nodeSlot", Math.Max(0, Math.Min(32, nodeSlot)) },
             { "endpoint", EnumValue(d.Endpoint, new string[] { "primary", "backup", "download", "unknown" }) },
             { "operation", EnumValue(d.Operation, new string[] { "login", "register", "connect_config", "account", "update_manifest", "update_download", "usage", "device", "mobile", "other", "unknown" }) },

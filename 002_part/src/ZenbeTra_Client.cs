@@ -146,7 +146,7 @@ public sealed class DiagnosticOutboxItem {
     public string SessionHash=""; public string LoginHash="";
 }
 public sealed class DiagnosticOutbox {
-    public const int Capacity=200; public const long Lifetime=864000000000L;
+    public const int Capacity=200; public const long Lifetime=TimeSpan.TicksPerDay;
     readonly string directory; readonly Func<DateTime> clock;
     readonly JavaScriptSerializer json=new JavaScriptSerializer{MaxJsonLength=8192};
     public DiagnosticOutbox(string path):this(path,() => DateTime.UtcNow) { }

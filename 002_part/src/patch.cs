@@ -67,14 +67,13 @@ static class TrustedServerClock {
             long observed = MonotonicMilliseconds(); if (utcMs > 0 && observed - sampledAt < LifetimeMs) return true; if (observed < retryAfter) return false;
             var tasks = new System.Collections.Generic.List<System.Threading.Tasks.Task<long>>();
             foreach (var authority in TrustedClockSources.Authorities) {
-                KeyValuePair<System.Uri, System.Security.Cryptography.RSAParameters> fixedAuthority = authority;
                 // Never block certificate validation for an unbounded time on a single unresponsive authority.
-                tasks.Add(System.Threading.Tasks.Task.Run(() => { try { return Fetch(fixedAuthority.Key, fixedAuthority.Value, ProofTimeoutMs); } catch (System.IO.IOException) { return 0L; } catch (System.Net.WebException e) { if (e.Response != null) e.Response.Close(); return 0L; } catch (FormatException) { return 0L; } catch (System.Security.Cryptography.CryptographicException) { return 0L; } }));
+                tasks.Add(System.Threading.Tasks.Task.Run(() => { try { return Fetch(authority.Key, authority.Value, ProofTimeoutMs); } catch (System.IO.IOException) { return 0L; } catch (System.Net.WebException e) { if (e.Response != null) e.Response.Close(); return 0L; } catch (FormatException) { return 0L; } catch (System.Security.Cryptography.CryptographicException) { return 0L; } }));
             }
             var racing = System.Diagnostics.Stopwatch.StartNew();
             // The first valid answer wins. Slower tasks are left running, and their results are
             // ignored.
-            while (tasks.Count > 0 && racing.ElapsedMilliseconds < 2200) {
+            while (tasks.Count > 0 && racing.ElapsedMilliseconds < ProofTimeoutMs) {
                 // WaitAny gets at least 1 ms so a nearly expired budget is not passed as zero or
                 // negative. A return of -1 means the wait timed out.
                 int completed = System.Threading.Tasks.Task.WaitAny(tasks.ToArray(), Math.Max(1, ProofTimeoutMs - (int)racing.ElapsedMilliseconds)); if (completed < 0) break;
